@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using MitaLia.Localization;
-using HP.SSF.Controllers.Pit;
 using System.Threading.Tasks;
 using System.Windows.Automation;
 using HP.SupportFramework.Localization;

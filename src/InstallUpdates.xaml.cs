@@ -1,4 +1,3 @@
-using HP.SSF.Controllers.Pit;
 using HP.SupportFramework.Localization;
 using System;
 using System.Collections.Generic;

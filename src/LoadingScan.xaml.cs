@@ -2,17 +2,13 @@ using System;
 using System.ComponentModel;
 using System.Text;
 using HP.SUDFClient.Common;
-using HP.SUDFClient.Detectors;
-using HP.SUDFClient.Framework;
 using MitaLia.Localization;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using MitaLia.DAL;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using System.Net.NetworkInformation;
-using MitaLia.UserControls.ShowPages.Tabs;
 
 namespace MitaLia
 {

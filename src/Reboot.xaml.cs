@@ -6,7 +6,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
-using IXVEVO.SupportFramework.Localization;
+using HP.SupportFramework.Localization;
 using MitaLia.Localization;
 
 namespace MitaLia

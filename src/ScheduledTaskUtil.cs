@@ -5,26 +5,12 @@ using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Security.Principal;
-using System.Web.UI;
 using Microsoft.Win32;
-using HP.SUDFClient;
 using HP.SUDFClient.Common;
-using HP.SUDFClient.SAM;
-using HP.SUDFClient.SBM;
-using HP.SUDFClient.SBM.Requests;
-using HP.SUDFClient.USM;
-using HP.SUDFCommon;
-using HP.SUDFCommon.Certificate;
-using HP.SUDFShared.Modules.UpdateModules;
-using MitaLia.Properties;
 using Application = System.Windows.Application;
 using FileInfo = System.IO.FileInfo;
-using HP.SUDFClient.Common.UDC;
-using HP.SupportFramework.Package.Catalog.Shared;
-using HP.SupportFramework.Shared.UDC;
-using HP.SSF.UDC.Serializable;
 using System.Threading;
-using HP.SupportFramework.Common;
+using TaskScheduler;
 
 namespace MitaLia
 {

@@ -1,4 +1,4 @@
-using IXVEVO.SupportFramework.Localization;
+using HP.SupportFramework.Localization;
 using MitaLia.Localization;
 using System;
 using System.Collections.Generic;
@@ -186,7 +186,7 @@ namespace MitaLia
             }
             else
             {
-                HTMLViewer viewer = new HTMLViewer((Application.Current.MainWindow as UpdateOptions).olViewer);
+                HTMLViewer viewer = new HTMLViewer(Application.Current.MainWindow);
                 viewer.Open();
             }
         }
@@ -282,9 +282,8 @@ namespace MitaLia
             }
             installlevel[index] = value ? '1' : '0';
             SharedCommon.InstallLevel = new string(installlevel);
-            // When the main window is UpdateOptions, only the in-memory value changes and the
-            // InstallLevelInReg copy is left alone.
-            if (!(Application.Current.MainWindow is UpdateOptions))
+            // Only the main window's settings reach the InstallLevelInReg copy.
+            if (Application.Current.MainWindow is MainWindow)
             {
                 SharedCommon.InstallLevelInReg = SharedCommon.InstallLevel;
             }
@@ -308,7 +307,7 @@ namespace MitaLia
             chkNetwork.IsChecked = (install_level[5] == '0' ? false : true);
             chkPlaceholder.IsChecked = (install_level[6] == '0' ? false : true);
             SharedCommon.InstallLevel = "1011111";
-            if (!(Application.Current.MainWindow is UpdateOptions))
+            if (Application.Current.MainWindow is MainWindow)
             {
                 SharedCommon.InstallLevelInReg = SharedCommon.InstallLevel;
             }

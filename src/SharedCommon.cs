@@ -25,7 +25,7 @@ namespace MitaLia
         internal static string UPDATE_SETTING_FILE_PATH = Path.Combine(DEVICE_FOLDER_PATH, @"UpdatesSettings.json");
         internal static string UPDATE_META_FILE_PATH = Path.Combine(DEVICE_FOLDER_PATH, @"UpdatesMeta.json");
         internal static string RESOURCE_PATH = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), @"HP\HP Support Framework\Resources\");
-        internal static string HPNC_PATH = Path.Combine(RESOURCE_PATH, @"HPNetworkCheck\HPNetworkCheck.exe");
+        internal static string FENSAZO_PATH = Path.Combine(RESOURCE_PATH, @"HPNetworkCheck\HPNetworkCheck.exe");
         internal static string LAUNCHER_PATH = Path.Combine(RESOURCE_PATH, @"DORDALIOLauncher.exe");
         /// <summary>
         /// The %country%, %lang% and %itemid% placeholders are expected to be substituted before

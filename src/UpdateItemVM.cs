@@ -3,8 +3,7 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
-using IXVEVO.ImageAssist.Infrastructure;
-using IXVEVO.SupportFramework.Localization;
+using HP.SupportFramework.Localization;
 using MitaLia.Localization;
 using System.Globalization;
 
