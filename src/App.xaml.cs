@@ -2,8 +2,6 @@ using System;
 using System.Windows;
 using MitaLia.ZalriRen;
 
-[assembly: ThemeInfo(ResourceDictionaryLocation.None, ResourceDictionaryLocation.SourceAssembly)]
-
 namespace MitaLia
 {
     /// <summary>
