@@ -148,8 +148,8 @@ namespace MitaLia
         #region Install
 
         /// <summary>
-        /// Entry point for one update. Result is always set on the returned object, except that the
-        /// silent PC path turns any exception into a null return. Silent mode is used only when a
+        /// Entry point for one update. Result is always set on the returned object; the silent PC
+        /// path turns any exception into FailInstall. Silent mode is used only when a
         /// silent command exists and isLoudMode is false; the timeout is 1800000 ms, which is 30
         /// minutes.
         /// </summary>
@@ -436,9 +436,7 @@ namespace MitaLia
                     LogUtil.LogDebugMessage("Exception when install a softpaq:" + ex.Message, LogUtil.IndentType.None);
                 }
 
-                // Returning null instead of the update means callers of InstallSoftpaq can receive
-                // null on this path.
-                diSoftPaq = null;
+                diSoftPaq.Result = IssueResult.FailInstall;
             }
             return diSoftPaq;
         }
