@@ -27,7 +27,7 @@ namespace MitaLia.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _baseUrl = "http://127.0.0.1:" + port + "/";
+            _baseUrl = "http://" + IPAddress.Loopback + ":" + port + "/";
             _listener.Prefixes.Add(_baseUrl);
             _listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
