@@ -35,6 +35,7 @@ namespace MitaLia
             tbInstallNotApplicableList.Text = TranslationManager.Instance.GetString("Update_Following_install_no_applicable");
             tbInstallUnknownList.Text = TranslationManager.Instance.GetString("Update_Following_install_unknown");
             tbInstallSkippedList.Text = TranslationManager.Instance.GetString("Update_Following_install_skipped");
+            tbDownloadFailed.Text = TranslationManager.Instance.GetString("Update_Download_failed");
 
             btnClose.Content = Translations.Instance.GetTranslationFromKey("GLB_Acknowledgment");
 

@@ -871,9 +871,10 @@ namespace MitaLia
 
         private void UpdatePercentage(DownloadItem downloadItem, double weight)
         {
+            double start = downloadItem.DownloadPercentage;
             Task.Run(() =>
             {
-                while (downloadItem.DownloadPercentage < (downloadItem.DownloadPercentage + weight - 0.05) && downloadItem.DownloadPercentage < 0.99)
+                while (downloadItem.DownloadPercentage < (start + weight - 0.05) && downloadItem.DownloadPercentage < 0.99)
                 {
                     downloadItem.DownloadPercentage += 0.01;
                     System.Threading.Thread.Sleep(1500);
