@@ -478,6 +478,38 @@ namespace MitaLia
             List<Update> updateList = new List<Update>();
             updateList = FileUtil.LoadFromFile(new List<string> { SharedCommon.SerialNumberToScan });
             e.Result = updateList;
+
+            // The device picture: a local file is used as it is, a link is downloaded once into
+            // the device's folder. On failure the path stays empty and the default text shows.
+            try
+            {
+                string image = SharedCommon.ProductImage;
+                if (String.IsNullOrEmpty(SharedCommon.DeviceImageLocalPath) && !String.IsNullOrEmpty(image))
+                {
+                    if (!File.Exists(image))
+                    {
+                        string localPath = Path.Combine(SharedCommon.DEVICE_FOLDER_PATH, SharedCommon.SerialNumberToScan, "ProductImage" + Path.GetExtension(new Uri(image).LocalPath));
+                        if (!File.Exists(localPath))
+                        {
+                            Directory.CreateDirectory(Path.GetDirectoryName(localPath));
+                            using (var client = new System.Net.WebClient())
+                            {
+                                if (!String.IsNullOrEmpty(SharedCommon.ProxyString))
+                                {
+                                    client.Proxy = new System.Net.WebProxy(SharedCommon.ProxyString);
+                                }
+                                client.DownloadFile(image, localPath);
+                            }
+                        }
+                        image = localPath;
+                    }
+                    SharedCommon.DeviceImageLocalPath = image;
+                }
+            }
+            catch (Exception ex)
+            {
+                if (LogUtil.IsDebug) LogUtil.LogDebugMessage("Device image: " + ex.Message, LogUtil.IndentType.None);
+            }
         }
 
         public void SetLastNextDate()
