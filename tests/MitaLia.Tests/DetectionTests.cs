@@ -22,7 +22,7 @@ namespace MitaLia.Tests
     {
         private const string UNINSTALL = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\";
         private const string PC_SN = "PCSN-TEST";
-        private readonly string _dir = Path.Combine(Path.GetTempPath(), "mitalia-detect-" + Guid.NewGuid().ToString("n"));
+        private readonly TestFolder _folder = new TestFolder();
         private readonly string _tag = Guid.NewGuid().ToString("n").Substring(0, 8);
         private readonly List<string> _keys = new List<string>();
         private readonly HttpListener _listener = new HttpListener();
@@ -31,13 +31,8 @@ namespace MitaLia.Tests
 
         public DetectionTests()
         {
-            Directory.CreateDirectory(_dir);
-            SharedCommon.DEVICE_FOLDER_PATH = _dir + Path.DirectorySeparatorChar;
-            SharedCommon.UPDATE_FILE_PATH = Path.Combine(_dir, "Updates.json");
-            SharedCommon.UPDATE_META_FILE_PATH = Path.Combine(_dir, "UpdatesMeta.json");
             SharedCommon.Locale = "en-US";
             SharedCommon.OptinString = null;
-            typeof(FileUtil).GetField("_cacheUpdates", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             // The PC's serial number comes from the registry path that Mono can't build.
             typeof(DeviceUtil).GetField("_currentPCsn", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, PC_SN);
 
@@ -53,7 +48,7 @@ namespace MitaLia.Tests
             _listener.Close();
             foreach (string key in _keys)
                 Registry.LocalMachine.DeleteSubKeyTree(UNINSTALL + key, false);
-            Directory.Delete(_dir, true);
+            _folder.Dispose();
         }
 
         [Fact]
@@ -250,8 +245,8 @@ namespace MitaLia.Tests
 
         private void Firmware(string sn, string version)
         {
-            Directory.CreateDirectory(Path.Combine(_dir, sn));
-            File.WriteAllText(Path.Combine(_dir, sn, "ProductConfigDyn.xml"),
+            Directory.CreateDirectory(Path.Combine(_folder.Path, sn));
+            File.WriteAllText(Path.Combine(_folder.Path, sn, "ProductConfigDyn.xml"),
                 "<prdcfgdyn:ProductConfigDyn xmlns:prdcfgdyn=\"urn:test:prdcfgdyn\" xmlns:dd=\"urn:test:dd\"><prdcfgdyn:ProductInformation>" +
                 "<dd:MakeAndModel>Test Printer</dd:MakeAndModel><dd:Version>" + version + "</dd:Version></prdcfgdyn:ProductInformation></prdcfgdyn:ProductConfigDyn>");
         }

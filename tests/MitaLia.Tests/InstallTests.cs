@@ -18,11 +18,10 @@ namespace MitaLia.Tests
         private static readonly byte[] Content = Enumerable.Range(0, Size).Select(i => (byte)i).ToArray();
         private readonly HttpListener _listener = new HttpListener();
         private readonly string _baseUrl;
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "mitalia-install-" + Guid.NewGuid().ToString("n"));
+        private readonly string _folder = new TestFolder().Path.TrimEnd(Path.DirectorySeparatorChar);
 
         public InstallTests()
         {
-            Directory.CreateDirectory(_folder);
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
