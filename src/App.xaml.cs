@@ -29,7 +29,9 @@ namespace MitaLia
 
             ReadArguments(e.Args);
 
-            if (SingleInstanceUtil.IsFirstInstance(this) != SingleInstanceStatus.One)
+            // A later instance hands its arguments to the running one and ends; so does a
+            // cancel or shutdown that finds no instance to hand them to.
+            if (SingleInstanceUtil.IsFirstInstance(this) != SingleInstanceStatus.One || SharedCommon.IsAppCancelled || SharedCommon.Shutdown)
             {
                 Shutdown();
                 return;
@@ -58,6 +60,8 @@ namespace MitaLia
                 else if (string.Compare(arg, "shutdown", true) == 0)
                     SharedCommon.Shutdown = true;
             }
+            if (SharedCommon.IsAppCancelled || SharedCommon.Shutdown)
+                return;
 
             if (!string.IsNullOrEmpty(Argument(args, 0)))
                 SharedCommon.Locale = Argument(args, 0);
