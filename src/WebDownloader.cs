@@ -68,7 +68,7 @@ namespace MitaLia
                     DownloadStatus = DownloadStatusType.Cancelled;
                     return;
                 }
-                _request = CreateRequest(_url, "GET");
+                _request = (HttpWebRequest)WebUtil.CreateRequest(_url, "GET");
                 using (HttpWebResponse response = (HttpWebResponse)_request.GetResponse())
                 using (Stream input = response.GetResponseStream())
                 using (FileStream output = new FileStream(_localPath, FileMode.Create, FileAccess.Write))
@@ -156,7 +156,7 @@ namespace MitaLia
         {
             try
             {
-                using (HttpWebResponse response = (HttpWebResponse)CreateRequest(url, "HEAD").GetResponse())
+                using (HttpWebResponse response = (HttpWebResponse)WebUtil.CreateRequest(url, "HEAD").GetResponse())
                 {
                     return response.ContentLength;
                 }
@@ -166,18 +166,6 @@ namespace MitaLia
                 if (LogUtil.IsDebug) LogUtil.LogDebugMessage("GetFileSizeFromServer failed: " + e.Message, LogUtil.IndentType.None);
                 return -1;
             }
-        }
-
-        private static HttpWebRequest CreateRequest(string url, string method)
-        {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-            request.Method = method;
-            string proxy = SharedCommon.ProxyString;
-            if (!string.IsNullOrEmpty(proxy))
-            {
-                request.Proxy = new WebProxy(proxy, true);
-            }
-            return request;
         }
     }
 }

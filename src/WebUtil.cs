@@ -149,7 +149,7 @@ namespace MitaLia
             }
         }
 
-        private static WebRequest CreateRequest(string url, string method)
+        internal static WebRequest CreateRequest(string url, string method)
         {
             WebRequest request = WebRequest.Create(url);
             request.Method = method;

@@ -426,7 +426,7 @@ namespace TaskScheduler
                 throw new ArgumentException("The definition has no exec action with a program path.", "definition");
             }
 
-            TaskDefinition copy = source.Clone();
+            TaskDefinition copy = source;
             string user = userId as string;
             if (!string.IsNullOrEmpty(user))
             {
@@ -502,18 +502,9 @@ namespace TaskScheduler
             }
         }
 
-        /// <summary>
-        /// A copy of the registered definition; changes count only once it is registered again.
-        /// </summary>
         public ITaskDefinition Definition
         {
-            get
-            {
-                lock (TaskStore.Sync)
-                {
-                    return _definition.Clone();
-                }
-            }
+            get { return _definition; }
         }
 
         internal void SetDefinition(TaskDefinition definition)
@@ -703,25 +694,6 @@ namespace TaskScheduler
 
             return null;
         }
-
-        internal TaskDefinition Clone()
-        {
-            TaskDefinition copy = new TaskDefinition();
-            copy.RegistrationData = (RegistrationInfo)RegistrationData.Copy();
-            copy.SettingsData = SettingsData.Clone();
-            copy.PrincipalData = (Principal)PrincipalData.Copy();
-            foreach (ExecAction action in ActionsData.Items)
-            {
-                copy.ActionsData.Items.Add((ExecAction)action.Copy());
-            }
-
-            foreach (Trigger trigger in TriggersData.Items)
-            {
-                copy.TriggersData.Items.Add(trigger.Copy());
-            }
-
-            return copy;
-        }
     }
 
     internal class RegistrationInfo : IRegistrationInfo
@@ -729,11 +701,6 @@ namespace TaskScheduler
         public string Author { get; set; }
         public string Date { get; set; }
         public string Description { get; set; }
-
-        internal object Copy()
-        {
-            return MemberwiseClone();
-        }
     }
 
     /// <summary>
@@ -770,13 +737,6 @@ namespace TaskScheduler
         {
             get { return _idleSettings; }
         }
-
-        internal TaskSettings Clone()
-        {
-            TaskSettings copy = (TaskSettings)MemberwiseClone();
-            copy._idleSettings = _idleSettings.Copy();
-            return copy;
-        }
     }
 
     internal class IdleSettings : IIdleSettings
@@ -788,11 +748,6 @@ namespace TaskScheduler
 
         public bool RestartOnIdle { get; set; }
         public bool StopOnIdleEnd { get; set; }
-
-        internal IdleSettings Copy()
-        {
-            return (IdleSettings)MemberwiseClone();
-        }
     }
 
     internal class Principal : IPrincipal
@@ -800,11 +755,6 @@ namespace TaskScheduler
         public string UserId { get; set; }
         public TaskRunLevel RunLevel { get; set; }
         internal TaskLogonType LogonType { get; set; }
-
-        internal object Copy()
-        {
-            return MemberwiseClone();
-        }
     }
 
     internal class ActionCollection : IActionCollection
@@ -830,11 +780,6 @@ namespace TaskScheduler
         public string Path { get; set; }
         public string Arguments { get; set; }
         public string WorkingDirectory { get; set; }
-
-        internal object Copy()
-        {
-            return MemberwiseClone();
-        }
     }
 
     internal class TriggerCollection : ITriggerCollection
@@ -890,11 +835,6 @@ namespace TaskScheduler
         public string Id { get; set; }
         public string StartBoundary { get; set; }
         public string EndBoundary { get; set; }
-
-        internal Trigger Copy()
-        {
-            return (Trigger)MemberwiseClone();
-        }
     }
 
     internal class TimeTrigger : Trigger, ITimeTrigger
