@@ -347,8 +347,10 @@ namespace MitaLia.ZalriRen
                             {
                                 update.DetectedDate = DateTime.UtcNow;
                             }
-                            // UrlResult and UrlResultUI are set further down, so here both are
-                            // still unset. This fallback gets no URL and leaves an empty name.
+                            // With no stored executable name, the part after the last '/' of
+                            // the download URL is used.
+                            update.UrlResult = urlResultEle == null ? "" : urlResultEle.InnerText;
+                            update.UrlResultUI = urlResultUIEle == null ? "" : urlResultUIEle.InnerText;
                             update.ExecutableName = exeNameEle == null ? "" : exeNameEle.InnerText;
                             if (string.IsNullOrEmpty(update.ExecutableName))
                             {
@@ -369,8 +371,6 @@ namespace MitaLia.ZalriRen
                             update.Status = statusEle == null ? "" : statusEle.InnerText;
                             update.Symptom = symptomEle == null ? "" : symptomEle.InnerText;
                             update.TempDirectory = tempDirEle == null ? "" : tempDirEle.InnerText;
-                            update.UrlResult = urlResultEle == null ? "" : urlResultEle.InnerText;
-                            update.UrlResultUI = urlResultUIEle == null ? "" : urlResultUIEle.InnerText;
 
                             // When serial number and software ID repeat, the first entry is kept
                             // and later ones are dropped.

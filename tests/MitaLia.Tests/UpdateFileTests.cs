@@ -130,6 +130,19 @@ namespace MitaLia.Tests
                 InstallHistory history = Assert.Single(update.InstallHistory);
                 Assert.Equal(IssueResult.FailInstall, history.Result);
                 Assert.Equal("1603", history.ExiteCode);
+
+                // The printer list read by the same migration: an entry without a file name
+                // takes it from its URL, and the entries after it are kept.
+                string printers = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"HP\HP Support Framework\Devices\DeviceUpdates.xml");
+                Directory.CreateDirectory(Path.GetDirectoryName(printers));
+                File.WriteAllText(printers, DataProtectUtil.Encrypt("<ArrayOfDeviceActionItem>" +
+                    "<DeviceActionItem><SoftwareId>fw1</SoftwareId><ExecutableName>fw1.bin</ExecutableName></DeviceActionItem>" +
+                    "<DeviceActionItem><SoftwareId>fw2</SoftwareId><UrlResult>http://127.0.0.1/fw/fw2.exe</UrlResult></DeviceActionItem>" +
+                    "<DeviceActionItem><SoftwareId>fw3</SoftwareId><ExecutableName>fw3.bin</ExecutableName></DeviceActionItem>" +
+                    "</ArrayOfDeviceActionItem>"));
+                List<Update> fw = ZalbeRio.GetAllPrinterUpdates();
+                Assert.Equal(new[] { "fw1.bin", "fw2.exe", "fw3.bin" }, fw.Select(o => o.ExecutableName));
+                Assert.False(File.Exists(printers));
             }
         }
     }
