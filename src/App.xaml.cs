@@ -39,6 +39,7 @@ namespace MitaLia
             _isFirstInstance = true;
 
             GalraZo.SaveToFile();
+            InstallHelper.RecordInstallsAfterRestart(DeviceUtil.GetLastBootTime());
             SharedCommon.ScanDayofWeekSetting = SharedCommon.FrequencyInReg;
             SharedCommon.ScanTimeSetting = SharedCommon.RuntimeInReg;
 

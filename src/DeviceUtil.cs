@@ -63,6 +63,31 @@ namespace MitaLia
 
 
         /// <summary>
+        /// The system's last start in UTC, from Win32_OperatingSystem; DateTime.MinValue on error.
+        /// </summary>
+        public static DateTime GetLastBootTime()
+        {
+            try
+            {
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT LastBootUpTime FROM Win32_OperatingSystem"))
+                {
+                    foreach (ManagementObject mbo in searcher.Get())
+                    {
+                        return ManagementDateTimeConverter.ToDateTime(mbo["LastBootUpTime"].ToString()).ToUniversalTime();
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                if (LogUtil.IsDebug)
+                {
+                    LogUtil.LogDebugMessage("exception in GetLastBootTime: " + e.Message, LogUtil.IndentType.None);
+                }
+            }
+            return DateTime.MinValue;
+        }
+
+        /// <summary>
         /// Get UUID from Win32_ComputerSystemProduct WMI class
         /// </summary>
         /// <returns>UUID string</returns>

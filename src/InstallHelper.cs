@@ -148,6 +148,41 @@ namespace MitaLia
         #region Install
 
         /// <summary>
+        /// After the restart an install needed: each update pending since before the last start
+        /// is recorded the way a finished install records a success, and reported.
+        /// </summary>
+        internal static void RecordInstallsAfterRestart(DateTime lastStart)
+        {
+            try
+            {
+                foreach (Update update in FileUtil.LoadPendingUpdates(""))
+                {
+                    if (update.Result != IssueResult.SuccessReboot || !(update.PendingDate < lastStart))
+                    {
+                        continue;
+                    }
+                    update.InstallHistory.Add(new InstallHistory() { InstallDate = DateTime.UtcNow, Result = update.Result, ExiteCode = update.SPExitCode, Mode = update.Mode });
+                    update.PostponeStatus = update.Result;
+                    update.CanBeDetected = "3";
+                    update.TimeoutCount = 0;
+                    update.CancelCount = 0;
+                    update.LoudFailCount = 0;
+                    update.SilentFailCount = 0;
+                    update.IsPending = false;
+                    FileUtil.SaveToFile(new List<Update>() { update }, false, update.SerialNumber, true);
+                    ReportUtil.SendUpdateInstallIISLog(update, true);
+                }
+            }
+            catch (Exception e)
+            {
+                if (LogUtil.IsDebug)
+                {
+                    LogUtil.LogDebugMessage("exception in RecordInstallsAfterRestart: " + e.Message, LogUtil.IndentType.None);
+                }
+            }
+        }
+
+        /// <summary>
         /// Entry point for one update. Result is always set on the returned object; the silent PC
         /// path turns any exception into FailInstall. Silent mode is used only when a
         /// silent command exists and isLoudMode is false; the timeout is 1800000 ms, which is 30

@@ -44,6 +44,36 @@ namespace MitaLia.Tests
         }
 
         [Fact]
+        public void UpdateThatNeededARestartIsRecordedInstalledOnlyAfterTheRestart()
+        {
+            using (new TestFolder())
+            {
+                DateTime lastStart = DateTime.UtcNow.AddHours(-1);
+                Update done = NewUpdate("done");
+                Update waiting = NewUpdate("waiting");
+                foreach (Update o in new[] { done, waiting })
+                {
+                    o.Result = IssueResult.SuccessReboot;
+                    o.IsPending = true;
+                    o.SilentFailCount = 2;
+                }
+                done.PendingDate = lastStart.AddHours(-1);
+                waiting.PendingDate = lastStart.AddMinutes(30);
+                SaveAndLoad(done, waiting);
+
+                InstallHelper.RecordInstallsAfterRestart(lastStart);
+
+                List<Update> rows = FileUtil.LoadFromFile(new List<string> { SN });
+                Update history = Assert.Single(rows, o => o.SoftwareID == "done");
+                Assert.Equal(IssueResult.SuccessReboot, history.Result);
+                Assert.True(history.StatusChangeDate > lastStart);
+                Assert.False(history.IsPending);
+                Assert.Equal(0, history.SilentFailCount);
+                Assert.True(Assert.Single(rows, o => o.SoftwareID == "waiting").IsPending);
+            }
+        }
+
+        [Fact]
         public void PostponedUpdateIsHiddenUntilItsTimeHasPassed()
         {
             using (new TestFolder())
