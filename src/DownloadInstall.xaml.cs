@@ -79,6 +79,7 @@ namespace MitaLia
 			_updateTextNarratorIndex = 0;
 			_updatepanelIndex = 0;
 			_lastupdateIndex = -1;
+			_updateImages = null;
 			InitializeComponent();
 			if (SharedCommon.WindowWidth < 900)
 			{
@@ -353,10 +354,13 @@ namespace MitaLia
 						_progressBars[_lastupdateIndex].Visibility = Visibility.Hidden;
 						_updateTexts[_lastupdateIndex].Foreground = _greyColor;
 					}
-					_updateImages[index].Foreground = _blueanimation;
-					_updateTexts[index].Foreground = _blueanimation;
-					_lastupdateIndex = index;
-					_progressBars[index].Visibility = Visibility.Visible;
+					if (IsRowBuilt(index))
+					{
+						_updateImages[index].Foreground = _blueanimation;
+						_updateTexts[index].Foreground = _blueanimation;
+						_lastupdateIndex = index;
+						_progressBars[index].Visibility = Visibility.Visible;
+					}
 					_doneStoryboard.Remove();
 					_restorepointStoryboard.Remove();
 					_checkingSpaceStoryboard.Remove();
@@ -408,7 +412,7 @@ namespace MitaLia
 				else if (step < _laststep)
 				{
 					int index = (step - 4);
-					if (_updateImages != null)
+					if (IsRowBuilt(index))
 					{
 						_updateImages[index].Text = HttpUtility.HtmlDecode("&#xe817;");
 						AutomationProperties.SetName(_updateImages[index], failed);
@@ -417,7 +421,7 @@ namespace MitaLia
 
 					}
 				}
-				else if (step == _laststep)
+				else if (step == _laststep && IsRowBuilt(_laststep - 4))
 				{
 					_updateImages[_laststep - 4].Text = HttpUtility.HtmlDecode("&#xe817;");
 					AutomationProperties.SetName(_updateImages[_laststep - 4], failed);
@@ -465,7 +469,7 @@ namespace MitaLia
 				else if (step < _laststep)
 				{
 					int index = step - 4;
-					if (_updateImages != null)
+					if (IsRowBuilt(index))
 					{
 						_updateImages[index].Text = HttpUtility.HtmlDecode("&#xe81f;");
 						AutomationProperties.SetName(_updateImages[index], success);
@@ -473,7 +477,7 @@ namespace MitaLia
 						_updateImages[index].Foreground = new SolidColorBrush(Colors.Green);
 					}
 				}
-				else if (step == _laststep)
+				else if (step == _laststep && IsRowBuilt(_laststep - 4))
 				{
 					_updateImages[_laststep - 4].Text = HttpUtility.HtmlDecode("&#xe81f;");
 					AutomationProperties.SetName(_updateImages[_laststep - 4], success);
@@ -485,6 +489,16 @@ namespace MitaLia
 			{
 				return;
 			}
+		}
+
+		/// <summary>
+		/// The update rows are built only as their items load; a window that is never shown, as
+		/// in the automatic runs, or steps that arrive before the rows load leave them unbuilt.
+		/// </summary>
+		private static bool IsRowBuilt(int index)
+		{
+			return _updateImages != null && index >= 0 && index < _updateImages.Length && _updateImages[index] != null && _updateTexts[index] != null
+				&& _updateTextsNarrator[index] != null && _updatePanels[index] != null && _progressBars[index] != null;
 		}
 
 		private void UserControl_Loaded(object sender, RoutedEventArgs e)

@@ -863,8 +863,8 @@ namespace MitaLia
                     else
                     {
                         ShowInstallResult();
+                        InstallFinished?.Invoke(this, null);
                     }
-                    InstallFinished?.Invoke(this, null);
                 });
             });
         }
