@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using System.Security;
+using System.Web.Script.Serialization;
 
 using HP.SUDFClient.Common;
 
@@ -141,10 +142,17 @@ namespace MitaLia
 
         /// <summary>
         /// The checksum is held as a SecureString; code that compares it has to read the characters
-        /// out of it rather than compare strings directly.
+        /// out of it rather than compare strings directly. The serializers keep it as CheckSumText.
         /// </summary>
-        [DataMember()]
+        [ScriptIgnore]
         public SecureString CheckSum { get; set; }
+
+        [DataMember()]
+        public string CheckSumText
+        {
+            get { return CheckSum == null ? null : SharedCommon.SecureStringToString(CheckSum); }
+            set { CheckSum = SharedCommon.StringToSecureString(value); }
+        }
 
         [DataMember()]
         public string Cdn { get; set; }

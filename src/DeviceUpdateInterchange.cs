@@ -54,7 +54,7 @@ namespace MitaLia
          if (devObj == null)
             return false;
          else
-            return devObj.GetHashCode() == this.GetHashCode();
+            return (devObj.SoftwareId ?? "") == (SoftwareId ?? "") && (devObj.AssociatedDevice ?? "") == (AssociatedDevice ?? "");
       }
       public override int GetHashCode()
       {

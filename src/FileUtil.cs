@@ -674,7 +674,7 @@ namespace MitaLia
                                             // Rows from other devices also have to match on
                                             // AssociatedDevice, so one device's history never
                                             // merges into another's.
-                                            var id = !string.IsNullOrEmpty(item.SPName) ? item.SPName : item.SoftwareID;
+                                            var id = item.ActionSource == ActionSourceEnum.SSF ? item.SoftwareID : item.SPName;
                                             var historyTemp = list.Find(o => item.SerialNumber == currentSN ? o.SoftwareId == id :
                                             (o.AssociatedDevice == item.SerialNumber && o.SoftwareId == id));
 
@@ -1108,7 +1108,7 @@ namespace MitaLia
             }
             while (index < 5);
 
-            return result;
+            return result || !Directory.Exists(folderPath);
         }
 
         internal static void RemoveFileSecurity(string FileOrFolderName)

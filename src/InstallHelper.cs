@@ -307,8 +307,7 @@ namespace MitaLia
                 string path = Path.Combine(diSoftPaq.TempDirectory, diSoftPaq.ExecutableName);
 
                 string[] supportedExtensions = new string[] { ".exe", ".msi", ".msp", ".msu" };
-                // The comparison is case-sensitive, so ".EXE" is rejected.
-                if (!supportedExtensions.Contains(Path.GetExtension(path)))
+                if (!supportedExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase))
                 {
                     if (LogUtil.IsDebug)
                     {
@@ -753,8 +752,8 @@ namespace MitaLia
             }
 
             // The task can outlive the watched process, so this loop waits for the task itself to
-            // finish before deleting it. It has no timeout.
-            while (ScheduledTaskUtil.IsTaskRunning(diSoftPaq.ExecutableName))
+            // finish before deleting it, until the install timeout has passed.
+            while (ScheduledTaskUtil.IsTaskRunning(diSoftPaq.ExecutableName) && (DateTime.Now - startCheck).TotalMilliseconds < timeOut)
             {
                 Thread.Sleep(1000 * 1);
             }
@@ -1361,8 +1360,7 @@ namespace MitaLia
                 string taskName = "Extract";
                 if (ScheduledTaskUtil.DoesDORDALIOTaskExist(taskName))
                     ScheduledTaskUtil.DeleteTask(taskName);
-                // 7za.exe is given the same /E /L arguments as Extract.exe.
-                ScheduledTaskUtil.CreateInstantTask(_7zxp, taskName, "/E /L \"" + tmpDir + "\" \"" + filePath + "\"", false);
+                ScheduledTaskUtil.CreateInstantTask(_7zxp, taskName, "x \"" + filePath + "\" -o\"" + tmpDir + "\" -y", false);
                 ScheduledTaskUtil.StartTask(taskName);
                 if (LogUtil.IsDebug)
                     LogUtil.LogDebugMessage("start extract", LogUtil.IndentType.None);

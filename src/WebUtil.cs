@@ -65,7 +65,7 @@ namespace MitaLia
         /// <summary>
         /// The URL to download the update from: its CDN copy when it has one, else the URL meant for
         /// the user interface in a manual run and the plain one otherwise, each falling back to the
-        /// other. A printer driver also gets its CheckSum here, which Updates.json does not keep.
+        /// other. A printer driver also gets its CheckSum here, fresh from the server.
         /// </summary>
         internal static string GetDownloadURL(Update update, bool isManual)
         {

@@ -104,10 +104,11 @@ namespace MitaLia.ZalriRen
                 FileUtil.SaveToFile(printerDic[sn], false, sn, false, DateTime.MinValue);
             }
 
-            // The old log is deleted before the PC updates are saved, so a failure in that save
-            // loses them.
-            File.Delete(path);
-            FileUtil.SaveToFile(driversUpdates, false, currentSN, false, DateTime.MinValue);
+            // The old log is deleted only once the PC updates are saved, so a failed save keeps it.
+            if (FileUtil.SaveToFile(driversUpdates, false, currentSN, false, DateTime.MinValue))
+            {
+                File.Delete(path);
+            }
             FileUtil.SaveUpdateResult();
         }
     }

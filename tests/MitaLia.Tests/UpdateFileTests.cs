@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using MitaLia.ZalriRen;
 using Xunit;
 
@@ -21,6 +22,8 @@ namespace MitaLia.Tests
         {
             new DataProtectTool().EncryptFile(string.Join(",", updates.Select(o => o.SoftwareID)), SharedCommon.UPDATE_META_FILE_PATH);
             Assert.True(FileUtil.SaveToFile(updates.ToList(), true, SN));
+            // Read back from the file, not from FileUtil's cache.
+            typeof(FileUtil).GetField("_cacheUpdates", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             return FileUtil.LoadFromFile(new List<string> { SN });
         }
 
@@ -31,6 +34,7 @@ namespace MitaLia.Tests
             {
                 Update failed = NewUpdate("b");
                 failed.InstallHistory.Add(new InstallHistory { Result = IssueResult.FailInstall, InstallDate = DateTime.UtcNow.AddHours(-1), ExiteCode = "5" });
+                failed.CheckSum = SharedCommon.StringToSecureString("0123abcd");
 
                 List<Update> rows = SaveAndLoad(NewUpdate("a"), failed);
 
@@ -39,6 +43,7 @@ namespace MitaLia.Tests
                 Update history = Assert.Single(rows, o => o.Result == IssueResult.FailInstall);
                 Assert.Equal("b", history.SoftwareID);
                 Assert.Equal("5", history.SPExitCode);
+                Assert.Equal("0123abcd", SharedCommon.SecureStringToString(history.CheckSum));
                 Assert.NotNull(SharedCommon.CurrentDeviceLastCheck);
             }
         }
@@ -160,6 +165,20 @@ namespace MitaLia.Tests
                 InstallHistory history = Assert.Single(update.InstallHistory);
                 Assert.Equal(IssueResult.FailInstall, history.Result);
                 Assert.Equal("1603", history.ExiteCode);
+
+                // The whole migration: a save that fails keeps the old log for the next start, one
+                // that works removes it. (Its closing summary throws under Mono.)
+                string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"HP\HP Support Framework\Devices\ActionLog.xml");
+                Directory.CreateDirectory(Path.GetDirectoryName(log));
+                File.Copy(path, log, true);
+                string updatesFile = SharedCommon.UPDATE_FILE_PATH;
+                SharedCommon.UPDATE_FILE_PATH = folder.Path;
+                Record.Exception(() => GalraZo.SaveToFile());
+                Assert.True(File.Exists(log));
+                SharedCommon.UPDATE_FILE_PATH = updatesFile;
+                Record.Exception(() => GalraZo.SaveToFile());
+                Assert.False(File.Exists(log));
+                Assert.Contains(FileUtil.LoadFromFile(new List<string> { DeviceUtil.GetCurrentPCSerialNumber() }), o => o.SoftwareID == "audio");
 
                 // The printer list read by the same migration: an entry without a file name
                 // takes it from its URL, and the entries after it are kept.
