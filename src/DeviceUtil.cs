@@ -26,7 +26,7 @@ namespace MitaLia
             // neither has a non-blank value or when any query throws.
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_ComputerSystemProduct");
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_ComputerSystemProduct"))
                 foreach (ManagementObject mbo in searcher.Get())
                 {
                     // A value that is empty or only whitespace counts as missing.
@@ -36,7 +36,7 @@ namespace MitaLia
                     }
                     // The fallback query runs inside the loop, once for each product object whose
                     // SKU is blank.
-                    ManagementObjectSearcher wmi_search = new ManagementObjectSearcher("root\\wmi", "Select * from MS_SystemInformation");
+                    using (ManagementObjectSearcher wmi_search = new ManagementObjectSearcher("root\\wmi", "Select * from MS_SystemInformation"))
                     foreach (ManagementObject wmi_obj in wmi_search.Get())
                     {
                         if (wmi_obj["SystemSKU"] != null && !string.IsNullOrEmpty(wmi_obj["SystemSKU"].ToString().Trim()))
@@ -44,10 +44,8 @@ namespace MitaLia
                             return wmi_obj["SystemSKU"].ToString().Trim();
                         }
                     }
-                    wmi_search.Dispose();
 
                 }
-                searcher.Dispose();
 
                 return "";
             }
@@ -97,7 +95,7 @@ namespace MitaLia
             // there is none or on error.
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_ComputerSystemProduct");
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_ComputerSystemProduct"))
                 foreach (ManagementObject mbo in searcher.Get())
                 {
                     if (mbo["UUID"] != null)
@@ -105,7 +103,6 @@ namespace MitaLia
                         return mbo["UUID"].ToString().Trim();
                     }
                 }
-                searcher.Dispose();
                 return "";
             }
             catch (Exception e)
@@ -128,7 +125,7 @@ namespace MitaLia
             // "" when both are blank or on error.
             try
             {
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_ComputerSystemProduct");
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_ComputerSystemProduct"))
                 foreach (ManagementObject mbo in searcher.Get())
                 {
                     if (mbo["IdentifyingNumber"] != null && !string.IsNullOrEmpty(mbo["IdentifyingNumber"].ToString().Trim()))
@@ -137,7 +134,7 @@ namespace MitaLia
                     }
                     // The BIOS fallback runs only after a product object with a blank
                     // IdentifyingNumber has been seen.
-                    ManagementObjectSearcher wmi_search = new ManagementObjectSearcher("Select * from Win32_BIOS");
+                    using (ManagementObjectSearcher wmi_search = new ManagementObjectSearcher("Select * from Win32_BIOS"))
                     foreach (ManagementObject wmi_obj in wmi_search.Get())
                     {
                         if (wmi_obj["SerialNumber"] != null && !string.IsNullOrEmpty(wmi_obj["SerialNumber"].ToString().Trim()))
@@ -145,10 +142,8 @@ namespace MitaLia
                             return wmi_obj["SerialNumber"].ToString().Trim();
                         }
                     }
-                    wmi_search.Dispose();
 
                 }
-                searcher.Dispose();
                 return "";
             }
             catch (Exception e)
@@ -258,7 +253,7 @@ namespace MitaLia
             try
             {
                 short chassisType = 0;
-                ManagementObjectSearcher query_Searcher = new ManagementObjectSearcher("Select ChassisTypes from Win32_SystemEnclosure");
+                using (ManagementObjectSearcher query_Searcher = new ManagementObjectSearcher("Select ChassisTypes from Win32_SystemEnclosure"))
                 foreach (ManagementObject queryObj in query_Searcher.Get())
                 {
                     if (queryObj["ChassisTypes"] != null)
@@ -287,7 +282,6 @@ namespace MitaLia
                         }
                     }
                 }
-                query_Searcher.Dispose();
                 return true;
             }
             catch (Exception ex)
@@ -398,6 +392,7 @@ namespace MitaLia
             if(hkCU != null)
             {
                 string[] CUList = hkCU.GetSubKeyNames();
+                hkCU.Dispose();
                 if (includeRemote && isLogin)
                 {
                     snList.AddRange(CUList);
@@ -420,6 +415,7 @@ namespace MitaLia
                     string nickProfile = (string)hklmSn.GetValue("NickProfile", "");
                     string isRemoved = (string)hklmSn.GetValue("IsRemove", "");
                     string isRemovedProfile = (string)hklmSn.GetValue("IsRemoveProfile", "");
+                    hklmSn.Dispose();
 
 		            //if user is current in HPSU/SA mode or has not sign in , then we should filter the HPSU/SA data to retrieve the profile correctly.
                     if( (isLogin && string.Compare(isRemovedProfile,"true",true) != 0)
@@ -431,6 +427,7 @@ namespace MitaLia
                     }
 	            }
             }
+            hkLM.Dispose();
 
             return snList;
         }
@@ -466,7 +463,7 @@ namespace MitaLia
                     {
                         if ((string.Compare(SharedCommon.SignIn, "true", true) == 0)) // sign in state
                         {
-                            object isRemoved = hklmSn.GetValue("IsRemovedProfile");
+                            object isRemoved = hklmSn.GetValue("IsRemoveProfile");
                             object nickName = hklmSn.GetValue("NickProfile");
                             bool isIsRemovedValid = false;
                             bool isNickNameValid = false;
@@ -491,7 +488,7 @@ namespace MitaLia
                         }
                         else
                         {
-                            object isRemoved = hklmSn.GetValue("IsRemoved");
+                            object isRemoved = hklmSn.GetValue("IsRemove");
                             object nickName = hklmSn.GetValue("NickName");
                             bool isIsRemovedValid = false;
                             bool isNickNameValid = false;
@@ -554,6 +551,7 @@ namespace MitaLia
                 if (hkSn != null)
                 {
                     object val = hkSn.GetValue(name);
+                    hkSn.Dispose();
                     // Values that are not strings are returned through ToString.
                     return val == null ? "" : val.ToString();
                 }
@@ -589,6 +587,7 @@ namespace MitaLia
                     if (hkSn != null)
                     {
                         object val = hkSn.GetValue("SerialNumber");
+                        hkSn.Dispose();
                         _currentPCsn = val == null ? "" : val.ToString();
                     }
                     if (string.IsNullOrEmpty(_currentPCsn))

@@ -52,11 +52,13 @@ namespace MitaLia
                 try
                 {
 
-                    var psi = new Process();
-                    psi.StartInfo.FileName = "cmd.exe";
-                    psi.StartInfo.Arguments = arg;
-                    psi.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-                    psi.Start();
+                    using (var psi = new Process())
+                    {
+                        psi.StartInfo.FileName = "cmd.exe";
+                        psi.StartInfo.Arguments = arg;
+                        psi.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                        psi.Start();
+                    }
                 }
                 catch { }
             }

@@ -163,6 +163,10 @@ namespace MitaLia
             try
             {
                 TaskSchedulerClass sc = new TaskSchedulerClass();
+                if (!sc.Connected)
+                {
+                    connectSched(sc);
+                }
                 ITaskFolder hpAgentFolder = sc.GetFolder("\\HP\\HP Support Assistant");
                 if (hpAgentFolder != null && hpAgentFolder.GetTask(strName) != null)
                 {
@@ -179,17 +183,16 @@ namespace MitaLia
                 RemovePsi.Arguments = "/Delete /TN \"\\HP\\HP Support Assistant\\" + safeName + "\" /F";
                 RemovePsi.CreateNoWindow = true;
                 RemovePsi.WindowStyle = ProcessWindowStyle.Hidden;
-                Process RemoveScanTask = new Process();
+                using (Process RemoveScanTask = new Process())
                 {
                     RemoveScanTask.StartInfo = RemovePsi;
-                }
             
-                RemoveScanTask.Start();
-                // Waits for schtasks to finish before StopTask, so the stop attempt sees the
-                // result of the delete.
-                RemoveScanTask.WaitForExit();
-                //stop task
-                StopTask(strName);
+                    //stop task: once deleted, StopTask no longer finds it
+                    StopTask(strName);
+                    RemoveScanTask.Start();
+                    // Waits for schtasks to finish.
+                    RemoveScanTask.WaitForExit();
+                }
 
 
             }

@@ -173,6 +173,7 @@ namespace MitaLia
                     if (regKey != null)
                     {
                         object result = regKey.GetValue("SysID");
+                        regKey.Dispose();
                         systemID = result == null ? "" : result.ToString();
                     }
                 }
@@ -195,7 +196,10 @@ namespace MitaLia
                 int minor = osInfo.Version.Minor;
                 try
                 {
-                    object wVersion = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem").Get().OfType<ManagementObject>().Select(x => x.GetPropertyValue("Version")).First();
+                    object wVersion;
+                    using (ManagementObjectSearcher osSearcher = new ManagementObjectSearcher("SELECT * FROM Win32_OperatingSystem"))
+                    using (ManagementObjectCollection osList = osSearcher.Get())
+                        wVersion = osList.OfType<ManagementObject>().Select(x => x.GetPropertyValue("Version")).First();
                     if (wVersion != null)
                     {
                         // The WMI version looks like "10.0.19045", which gives major 10 and minor
@@ -310,9 +314,10 @@ namespace MitaLia
             get
             {
                 RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Windows NT\CurrentVersion\SystemRestore");
-                // A missing value becomes "", which reads as disabled. Any value whose text
-                // contains the digit 1 counts as enabled.
-                object result = regKey.GetValue("RPSessionInterval") ?? "";
+                // A missing key or value becomes "", which reads as disabled. Any value whose
+                // text contains the digit 1 counts as enabled.
+                object result = regKey?.GetValue("RPSessionInterval") ?? "";
+                regKey?.Dispose();
                 if (!result.ToString().Contains("1"))
                 {
                     return false;
@@ -515,7 +520,7 @@ namespace MitaLia
                         foreach (var dordalioProcess in dordalioProcesses)
                         {
                             if (LogUtil.IsDebug)
-                                LogUtil.LogDebugMessage("[Info]DORDALIO process state: " + dordalioProcess.Threads[0].WaitReason, LogUtil.IndentType.None);
+                                LogUtil.LogDebugMessage("[Info]DORDALIO process state: " + (dordalioProcess.Threads[0].ThreadState == ThreadState.Wait ? dordalioProcess.Threads[0].WaitReason.ToString() : dordalioProcess.Threads[0].ThreadState.ToString()), LogUtil.IndentType.None);
                             string pid = ProcessAPI.GetSidFromPid(dordalioProcess.Id);
                             if (!string.IsNullOrEmpty(pid))
                             {
@@ -601,6 +606,7 @@ namespace MitaLia
                 if (regKey != null)
                 {
                     object result = regKey.GetValue("RunDailyUpdateEveryTime");
+                    regKey.Dispose();
                     // The comparison ignores case, so "True" and "TRUE" also enable this.
                     return (result == null ? "" : result.ToString()).ToLowerInvariant() == "true";
                 }
@@ -803,19 +809,20 @@ namespace MitaLia
                         locale = "sr-BA";
                         break;
                     case "zh":
-                        // CultureInfo names Hong Kong and Taiwan as "zh-hant-hk" and "zh-hant-tw".
-                        // Every other Chinese culture, including "zh-hant" alone, becomes zh-CN.
+                        // CultureInfo names Hong Kong and Taiwan "zh-hk" and "zh-tw", or with the
+                        // script as "zh-hant-hk" and "zh-hant-tw". Every other Chinese culture,
+                        // including "zh-hant" alone, becomes zh-CN.
                         if (locale == "zh-cn")
                         {
                             locale = "zh-CN";
                             break;
                         }
-                        else if (locale == "zh-hant-hk")
+                        else if (locale == "zh-hant-hk" || locale == "zh-hk")
                         {
                             locale = "zh-HK";
                             break;
                         }
-                        else if (locale == "zh-hant-tw")
+                        else if (locale == "zh-hant-tw" || locale == "zh-tw")
                         {
                             locale = "zh-TW";
                             break;
@@ -883,8 +890,8 @@ namespace MitaLia
                                 // The first read seeds both the option string and the Install
                                 // flag, so later readers find consistent values. An empty but
                                 // present Updtopt returns the default without being rewritten.
-                                regKey.SetValue("Updtopt", DEFAULT_INSTALL_OPTIONS);
-                                regKey.SetValue("Install", "3");
+                                // The setter opens the key for writing; this one is read-only.
+                                InstallLevelInReg = DEFAULT_INSTALL_OPTIONS;
                             }
                         }
                     }
@@ -971,7 +978,7 @@ namespace MitaLia
 
                 // not registry found, gen a new number
                 Random rnd = new Random();
-                result = rnd.Next(0, 6);
+                result = rnd.Next(0, 7);
 
                 // This write is outside the try, so a registry failure here propagates to the
                 // caller.
@@ -1076,6 +1083,7 @@ namespace MitaLia
                 if (themeKey != null)
                 {
                     retVal = themeKey.GetValue("CurrentTheme", string.Empty).ToString();
+                    themeKey.Dispose();
                     // The stored value is a path, and only the file name without its extension is
                     // kept. For example, "...\\Themes\\aero.theme" gives "aero".
                     retVal = retVal.Split('\\').Last().Split('.').First().ToString();
@@ -1090,9 +1098,11 @@ namespace MitaLia
             // check for windows theme change WM_THEMECHANGED = 0x031A
             if (msg == 0x031A)
             {
-                // A theme name containing "hc" is treated as high contrast. A new colour
-                // dictionary is merged on every theme-change message, and later dictionaries win
-                // lookups.
+                // A theme name containing "hc" is treated as high contrast. The colour dictionary
+                // merged before is removed, then the one for the new theme is merged.
+                for (int i = Application.Current.Resources.MergedDictionaries.Count - 1; i >= 0; i--)
+                    if (Application.Current.Resources.MergedDictionaries[i].Source != null && Application.Current.Resources.MergedDictionaries[i].Source.OriginalString.StartsWith("Styles/Color"))
+                        Application.Current.Resources.MergedDictionaries.RemoveAt(i);
                 if (GetTheme().Contains("hc"))
                     Application.Current.Resources.MergedDictionaries.Add(
                         new ResourceDictionary() { Source = new Uri("Styles/ColorHC.xaml", UriKind.Relative) });

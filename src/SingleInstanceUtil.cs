@@ -102,7 +102,7 @@ namespace MitaLia
                         if (currentlyRunnigProcess.Id != currentProcess.Id)
                         {
                             //send command to the first running HPSF instance
-                            string otherArgs = currentlyRunnigProcess.StartInfo.Arguments.ToLower();
+                            string otherArgs = getProcessCommandLine(currentlyRunnigProcess.Id).ToLower();
                             if (LogUtil.IsDebug)
                                 LogUtil.LogDebugMessage(String.Format("Another process args: {0}", otherArgs), LogUtil.IndentType.None);
                             if (otherArgs.Contains("cancel"))//cancel command
@@ -323,6 +323,29 @@ namespace MitaLia
             }
         }
 
+        /// <summary>
+        /// The command line of another process, read through WMI: the StartInfo of a process that
+        /// this one did not start is empty. Returns "" when it cannot be read.
+        /// </summary>
+        private static string getProcessCommandLine(int processId)
+        {
+            try
+            {
+                using (ManagementObjectSearcher managementObjectSearcher = new ManagementObjectSearcher(
+                    "Select CommandLine From Win32_Process Where ProcessID = " + processId))
+                {
+                    foreach (ManagementObject managementObject in managementObjectSearcher.Get())
+                    {
+                        return Convert.ToString(managementObject["CommandLine"]);
+                    }
+                }
+            }
+            catch
+            {
+            }
+            return "";
+        }
+
         private static string _LockPath = Path.Combine(SharedCommon.DEVICE_FOLDER_PATH, "__Lock");
         private static FileStream __lock;
 
@@ -394,14 +417,14 @@ namespace MitaLia
                     if (string.Compare(userName, "system", true) == 0)//if current user is system
                     {
                         IEnumerable<Process> proceses = Process.GetProcessesByName("WWAHost").
-                        Where(o => o.StartInfo.Arguments.Contains("AD2F1837.HPSupportAssistant") && o.Threads[0].WaitReason == ThreadWaitReason.Suspended);//the system UWP thread can be suspended when DORDALIO runs in system account,we should not let the run-ing DORDALIO concel it.
+                        Where(o => getProcessCommandLine(o.Id).Contains("AD2F1837.HPSupportAssistant") && o.Threads[0].ThreadState == System.Diagnostics.ThreadState.Wait && o.Threads[0].WaitReason == ThreadWaitReason.Suspended);//the system UWP thread can be suspended when DORDALIO runs in system account,we should not let the run-ing DORDALIO concel it.
                         if (LogUtil.IsDebug)
                             LogUtil.LogDebugMessage("[INFO]suspend WWAHost Processes= " + proceses.Count(), LogUtil.IndentType.None);
 
                         if (proceses.Count() == 0)
                         {
                             proceses = Process.GetProcessesByName("backgroundTaskHost").
-                            Where(o => o.StartInfo.Arguments.Contains("AD2F1837.HPSupportAssistant") && o.Threads[0].WaitReason == ThreadWaitReason.Suspended);//the system UWP thread can be suspended when DORDALIO runs in system account,we should not let the run-ing DORDALIO concel it.
+                            Where(o => getProcessCommandLine(o.Id).Contains("AD2F1837.HPSupportAssistant") && o.Threads[0].ThreadState == System.Diagnostics.ThreadState.Wait && o.Threads[0].WaitReason == ThreadWaitReason.Suspended);//the system UWP thread can be suspended when DORDALIO runs in system account,we should not let the run-ing DORDALIO concel it.
                             if (LogUtil.IsDebug)
                                 LogUtil.LogDebugMessage("[INFO]suspend backgroundTaskHost Processes= " + proceses.Count(), LogUtil.IndentType.None);
                         }
