@@ -187,11 +187,12 @@ namespace MitaLia
                 {
                     RemoveScanTask.StartInfo = RemovePsi;
             
-                    //stop task: once deleted, StopTask no longer finds it
-                    StopTask(strName);
                     RemoveScanTask.Start();
-                    // Waits for schtasks to finish.
+                    // Waits for schtasks to finish before StopTask, so the stop attempt sees the
+                    // result of the delete.
                     RemoveScanTask.WaitForExit();
+                    //stop task
+                    StopTask(strName);
                 }
 
 
