@@ -403,6 +403,7 @@ namespace MitaLia
                             case IssueResult.FailTimeout:
                             case IssueResult.FailInstall:
                             case IssueResult.FailInvalidSilentCommand:
+                            case IssueResult.InvalidPackageWrapper:
                             case IssueResult.ExtractError:
                                 dateMessage = TranslationManager.Instance.GetString("Update_Remote_Update_Failed_On");
                                 break;
@@ -459,9 +460,9 @@ namespace MitaLia
 
         /// <summary>
         /// Orders Critical, then Recommended, then Optional, with titles compared within the same
-        /// level. When x has any other importance, -1 is returned even if y does too, so the result
-        /// is not symmetric for such items. When x has a listed level and y does not, the inner
-        /// switch falls through and -1 is returned as well.
+        /// level. Any other importance comes after the three, titles compared among such items.
+        /// When x has a listed level and y does not, the inner switch falls through and -1 is
+        /// returned.
         /// </summary>
         public static int SortByImportance(UpdateItemVM x, UpdateItemVM y)
         {
@@ -499,7 +500,7 @@ namespace MitaLia
                     }
                     break;
                 default:
-                    return -1;
+                    return (y.ActionItemImportance == ActionImportanceEnum.Critical || y.ActionItemImportance == ActionImportanceEnum.Recommended || y.ActionItemImportance == ActionImportanceEnum.Optional) ? 1 : String.Compare(x.Title, y.Title);
             }
 
             return -1;

@@ -27,6 +27,15 @@ namespace MitaLia.Tests
             Assert.Equal(new[] { "C", "Z", "A", "B", "A" }, list.Select(o => o.Title));
             Assert.Equal(new ActionImportanceEnum?[] { ActionImportanceEnum.Critical, ActionImportanceEnum.Critical, ActionImportanceEnum.Recommended, ActionImportanceEnum.Recommended, ActionImportanceEnum.Optional },
                 list.Select(o => o.ActionItemImportance));
+
+            // A catalog importance outside the three levels comes last, by title.
+            var odd = new ObservableCollection<UpdateItemVM>
+            {
+                Row("Y", (ActionImportanceEnum)2), Row("O", ActionImportanceEnum.Optional), Row("X", (ActionImportanceEnum)2),
+                Row("C", ActionImportanceEnum.Critical), Row("W", (ActionImportanceEnum)2),
+            };
+            odd.Sort(UpdateItemVM.SortByImportance);
+            Assert.Equal(new[] { "C", "O", "W", "X", "Y" }, odd.Select(o => o.Title));
         }
 
         [Fact]
