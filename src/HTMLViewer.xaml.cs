@@ -140,6 +140,12 @@ namespace MitaLia
 
       private void OnSizeLocationChanged()
       {
+         // Before Open has shown this window it has no HwndSource to move; Open positions it.
+         if (PresentationSource.FromVisual(this) == null)
+         {
+            return;
+         }
+
          // Cast the Source property to HwndSource to get a handle on
          // the parent window.
          HwndSource ownerSource = (HwndSource)PresentationSource.FromVisual(Owner);

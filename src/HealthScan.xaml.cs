@@ -36,36 +36,35 @@ namespace MitaLia
             = DependencyProperty.Register("FailStep", typeof(int), typeof(HealthScan), new PropertyMetadata(OnFailStepChanged));
 
         /// <summary>
-        /// These fields are static and every constructor reassigns them. The static change
-        /// callbacks therefore always act on the elements and storyboards of the most recently
-        /// constructed HealthScan, whichever instance's property changed.
+        /// Each control keeps its own elements and storyboards; the static change callbacks pass
+        /// the change on to the control whose property changed.
         /// </summary>
-        private static System.Windows.Media.Animation.Storyboard _contactStoryboard;
-        private static System.Windows.Media.Animation.Storyboard _donwloadStoryboard;
-        private static System.Windows.Media.Animation.Storyboard _gatheringStoryboard;
-        private static System.Windows.Media.Animation.Storyboard _analysisStoryboard;
-        private static System.Windows.Media.Animation.Storyboard _reportStoryboard;
-        private static System.Windows.Media.Animation.Storyboard _doneStoryboard;
-        private static TextBlock _step1Image;
-        private static TextBlock _step2Image;
-        private static TextBlock _step3Image;
-        private static TextBlock _step4Image;
-        private static TextBlock _step5Image;
+        private System.Windows.Media.Animation.Storyboard _contactStoryboard;
+        private System.Windows.Media.Animation.Storyboard _donwloadStoryboard;
+        private System.Windows.Media.Animation.Storyboard _gatheringStoryboard;
+        private System.Windows.Media.Animation.Storyboard _analysisStoryboard;
+        private System.Windows.Media.Animation.Storyboard _reportStoryboard;
+        private System.Windows.Media.Animation.Storyboard _doneStoryboard;
+        private TextBlock _step1Image;
+        private TextBlock _step2Image;
+        private TextBlock _step3Image;
+        private TextBlock _step4Image;
+        private TextBlock _step5Image;
 
-        private static TextBlock _step1Text;
-        private static TextBlock _step2Text;
-        private static TextBlock _step3Text;
-        private static TextBlock _step4Text;
-        private static TextBlock _step5Text;
+        private TextBlock _step1Text;
+        private TextBlock _step2Text;
+        private TextBlock _step3Text;
+        private TextBlock _step4Text;
+        private TextBlock _step5Text;
 
-        private static TextBlock _step1TextNarrator;
-        private static TextBlock _step2TextNarrator;
-        private static TextBlock _step3TextNarrator;
-        private static TextBlock _step4TextNarrator;
-        private static TextBlock _step5TextNarrator;
+        private TextBlock _step1TextNarrator;
+        private TextBlock _step2TextNarrator;
+        private TextBlock _step3TextNarrator;
+        private TextBlock _step4TextNarrator;
+        private TextBlock _step5TextNarrator;
 
-        private static SolidColorBrush _highlightColor;
-        private static SolidColorBrush _textColor;
+        private SolidColorBrush _highlightColor;
+        private SolidColorBrush _textColor;
 
 
         public HealthScan()
@@ -187,7 +186,7 @@ namespace MitaLia
 
         private static void OnExcutingStepChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            PlayAnimation((int)e.NewValue);
+            ((HealthScan)d).PlayAnimation((int)e.NewValue);
         }
         public int ExcutingStep
         {
@@ -197,7 +196,7 @@ namespace MitaLia
 
         private static void OnSuccessStepChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            SetSuccessImage((int)e.NewValue);
+            ((HealthScan)d).SetSuccessImage((int)e.NewValue);
         }
         public int SuccessStep
         {
@@ -207,7 +206,7 @@ namespace MitaLia
 
         private static void OnFailStepChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
-            SetFailImage((int)e.NewValue);
+            ((HealthScan)d).SetFailImage((int)e.NewValue);
         }
         public int FailStep
         {
@@ -221,7 +220,7 @@ namespace MitaLia
         /// previous step's text and highlight the current icon and text. The previous icon keeps
         /// its colour unless a success or fail mark replaced it.
         /// </summary>
-        private static void PlayAnimation(int step)
+        private void PlayAnimation(int step)
         {
             if (LogUtil.IsDebug)
             {
@@ -301,7 +300,7 @@ namespace MitaLia
         /// announce the outcome. Values outside 1 to 5 do nothing. The status word is looked up on
         /// every call, even for ignored values.
         /// </summary>
-        private static void SetFailImage(int step)
+        private void SetFailImage(int step)
         {
             string failStr = Translations.Instance.GetTranslationFromKey("GLB_Failed");
             switch (step)
@@ -344,7 +343,7 @@ namespace MitaLia
         /// <summary>
         /// Same as SetFailImage, but with the success glyph, green, and the success status word.
         /// </summary>
-        private static void SetSuccessImage(int step)
+        private void SetSuccessImage(int step)
         {
             string successStr = Translations.Instance.GetTranslationFromKey("GLB_Success");
             switch (step)

@@ -22,6 +22,7 @@ namespace MitaLia
         public event EventHandler InstallFinished;
 
         bool _isCancelled = false;
+        bool _isFinished = false;
         int _currentInstallIndex = 0;
         double _weight = 1; //100%
         int _installUpdatesNumber;
@@ -58,6 +59,11 @@ namespace MitaLia
             {
                 var alertOverlay = Application.Current.MainWindow as MainWindow;
                 alertOverlay.ccAlertOverlay.Content = new AlertBox();
+            }
+            else if (_isFinished || _isCancelled)
+            {
+                // The install has ended or was stopped: closing only closes.
+                btnNext_Click(null, null);
             }
             else
             {
@@ -101,12 +107,23 @@ namespace MitaLia
 
         private void BackgroundWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            _isFinished = true;
+            if (e.Error != null)
+            {
+                if (LogUtil.IsDebug)
+                {
+                    LogUtil.LogDebugMessage("Install ended by an exception: " + e.Error.Message);
+                }
+                // An exception inside InstallSoftpaq leaves IsInstalling set, and the window could
+                // not be closed.
+                SharedCommon.IsInstalling = false;
+            }
             ucInstall.btnStop.IsEnabled = false;
             olInstall.FocusCloseButton();
             tbTitle.Text = Translations.Instance.GetTranslationFromKey("UPD_Completed");
             if (!e.Cancelled && !_isCancelled)
             {
-                bool isNeedReboot = (e.Result as List<Update>).Find(o => o.Result == IssueResult.SuccessReboot) != null;
+                bool isNeedReboot = _installList.Find(o => o.Result == IssueResult.SuccessReboot) != null;
                 if (isNeedReboot)
                 {
                     ShowReboot();

@@ -66,6 +66,12 @@ namespace MitaLia
             // After Stop the application is shutting down, so the main window is not loaded.
             if (!_isCancellled)
             {
+                // A scan that threw did not run: the stored list is shown, and the next start
+                // scans again.
+                if (e.Error != null && LogUtil.IsDebug)
+                {
+                    LogUtil.LogDebugMessage("Scan failed: " + e.Error.Message, LogUtil.IndentType.None);
+                }
                 MainWindow mainwindow = Application.Current.MainWindow as MainWindow;
                 mainwindow.ccAlertOverlay.Content = null;
                 mainwindow.Load(this._result);
@@ -113,7 +119,7 @@ namespace MitaLia
         private void lbStopAutoScan_Click(object sender, RoutedEventArgs e)
         {
             this._isCancellled = true;
-            this._detector.Stop();
+            this._detector?.Stop();
             this._result = DaiyScanResult.Stopped;
             Application.Current.Shutdown();
         }

@@ -17,6 +17,9 @@ namespace MitaLia
         public event EventHandler ScanFinished;
         Detector _detector;
         private List<Update> _currentList = null;
+        // Set by Stop under _stopLock, which the worker takes once it has set _detector.
+        private bool _isStopped;
+        private readonly object _stopLock = new object();
 
         /// <summary>
         /// Initializes a new instance of the ScanUpdates class.
@@ -51,6 +54,7 @@ namespace MitaLia
             this.ucScan.ExcutingStep = 1;
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += Worker_DoWork;
+            worker.RunWorkerCompleted += Worker_RunWorkerCompleted;
             worker.RunWorkerAsync();
         }
 
@@ -85,6 +89,14 @@ namespace MitaLia
             // Handlers are attached before the scan starts so no event is missed.
             _detector.Completed += Detector_Completed;
             _detector.ProgessChanged += Detector_ProgessChanged;
+            lock (_stopLock)
+            {
+                // Stop came before the detector was set: no scan starts.
+                if (_isStopped)
+                {
+                    return;
+                }
+            }
             //Silient mode for daily background, check every hour, but realy update if over 24 hours
             if (SharedCommon.ScanMode == ScanType.DailyBackground)
             {
@@ -107,6 +119,17 @@ namespace MitaLia
             else
             {
                 this._detector.RunAll(_currentList);
+            }
+        }
+
+        private void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            // An exception before the scan started ends it as a failed scan.
+            if (e.Error != null)
+            {
+                if (LogUtil.IsDebug)
+                    LogUtil.LogDebugMessage("Scan not started: " + e.Error.Message, LogUtil.IndentType.None);
+                Detector_Completed(null, new ScanResultEventArgs(null, true, _isStopped));
             }
         }
 
@@ -198,7 +221,11 @@ namespace MitaLia
         {
             // Listeners are told before the detector is stopped and the overlay removed.
             ScanFinished?.Invoke(this, null);
-            this._detector.Stop();
+            lock (_stopLock)
+            {
+                _isStopped = true;
+            }
+            this._detector?.Stop();
             ((MainWindow)Application.Current.MainWindow).ccOverlay.Content = null;
         }
     }

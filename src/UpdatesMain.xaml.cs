@@ -41,6 +41,7 @@ namespace MitaLia
         /// </summary>
         static BackgroundWorker _loadWorker;
         bool _isSettingChanged = true;
+        bool _isReloadPending = false;
         bool _isFirstLoad = true;
         ObservableCollection<UpdateItemVM> _activeUpdateList;
         List<String> _selectedUpdateList;
@@ -167,8 +168,8 @@ namespace MitaLia
                         svMain.Visibility = Visibility.Collapsed;
                         gdMain.Children.Add(dpMain);
 
-                        tbStatusV.Visibility = Visibility.Visible;
-                        tbStatusH.Visibility = Visibility.Collapsed;
+                        tbStatusV.Visibility = Visibility.Collapsed;
+                        tbStatusH.Visibility = Visibility.Visible;
 
                         tbProductNameV.Visibility = Visibility.Collapsed;
                         tbProductName.Visibility = Visibility.Visible;
@@ -238,12 +239,13 @@ namespace MitaLia
             // closed.
             epLog.IsExpanded = _isActionLogOpen;
 
-            // Waits up to 5 seconds, polling every 500 ms on the UI thread, for a previous load to
-            // end. BackgroundWorker refuses a second RunWorkerAsync while IsBusy is still true.
-            var timeup = DateTime.Now.AddSeconds(5);
-            while (_loadWorker.IsBusy && DateTime.Now < timeup)
+            // A previous load still running ends on this thread, so it can't be waited for here
+            // (BackgroundWorker refuses a second RunWorkerAsync while IsBusy is still true): its
+            // completion loads again instead.
+            if (_loadWorker.IsBusy)
             {
-                Thread.Sleep(500);
+                _isReloadPending = true;
+                return;
             }
 
             _loadWorker.RunWorkerAsync();
@@ -252,6 +254,13 @@ namespace MitaLia
         void Worker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             var updateList = e.Result as List<Update>;
+            if (_isReloadPending)
+            {
+                // The list changed while this load ran.
+                _isReloadPending = false;
+                LoadData();
+                return;
+            }
 
             // Display last and next schedule
             SetLastNextDate();
