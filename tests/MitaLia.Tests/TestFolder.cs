@@ -23,6 +23,12 @@ namespace MitaLia.Tests
             SharedCommon.UPDATE_SETTING_FILE_PATH = System.IO.Path.Combine(Path, "UpdatesSettings.json");
             SharedCommon.UPDATE_META_FILE_PATH = System.IO.Path.Combine(Path, "UpdatesMeta.json");
             SharedCommon.IsAppCancelled = false;
+            ClearUpdateCache();
+        }
+
+        /// <summary>Makes FileUtil read Updates.json again instead of its cache.</summary>
+        internal static void ClearUpdateCache()
+        {
             typeof(FileUtil).GetField("_cacheUpdates", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using MitaLia.ZalriRen;
 using Xunit;
 
@@ -23,7 +22,7 @@ namespace MitaLia.Tests
             new DataProtectTool().EncryptFile(string.Join(",", updates.Select(o => o.SoftwareID)), SharedCommon.UPDATE_META_FILE_PATH);
             Assert.True(FileUtil.SaveToFile(updates.ToList(), true, SN));
             // Read back from the file, not from FileUtil's cache.
-            typeof(FileUtil).GetField("_cacheUpdates", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            TestFolder.ClearUpdateCache();
             return FileUtil.LoadFromFile(new List<string> { SN });
         }
 
