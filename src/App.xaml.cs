@@ -1,6 +1,6 @@
 using System;
 using System.Windows;
-using MitaLia.ZalriRen;
+using MitaLia.Migration;
 
 namespace MitaLia
 {
@@ -38,7 +38,7 @@ namespace MitaLia
             }
             _isFirstInstance = true;
 
-            GalraZo.SaveToFile();
+            LogMigration.SaveToFile();
             InstallHelper.RecordInstallsAfterRestart(DeviceUtil.GetLastBootTime());
             SharedCommon.ScanDayofWeekSetting = SharedCommon.FrequencyInReg;
             SharedCommon.ScanTimeSetting = SharedCommon.RuntimeInReg;

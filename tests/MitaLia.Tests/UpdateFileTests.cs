@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using MitaLia.ZalriRen;
+using MitaLia.Migration;
 using Xunit;
 
 namespace MitaLia.Tests
@@ -155,7 +155,7 @@ namespace MitaLia.Tests
                 string path = Path.Combine(folder.Path, "ActionLog.xml");
                 File.WriteAllText(path, DataProtectUtil.Encrypt(xml));
 
-                Update update = Assert.Single(ZalbeRio.GetAllUpdatesInActionLog(path));
+                Update update = Assert.Single(OldLogReader.GetAllUpdatesInActionLog(path));
 
                 Assert.Equal("sp1.exe", update.ExecutableName);
                 Assert.Equal("0", update.CanBeDetected);
@@ -172,10 +172,10 @@ namespace MitaLia.Tests
                 File.Copy(path, log, true);
                 string updatesFile = SharedCommon.UPDATE_FILE_PATH;
                 SharedCommon.UPDATE_FILE_PATH = folder.Path;
-                Record.Exception(() => GalraZo.SaveToFile());
+                Record.Exception(() => LogMigration.SaveToFile());
                 Assert.True(File.Exists(log));
                 SharedCommon.UPDATE_FILE_PATH = updatesFile;
-                Record.Exception(() => GalraZo.SaveToFile());
+                Record.Exception(() => LogMigration.SaveToFile());
                 Assert.False(File.Exists(log));
                 Assert.Contains(FileUtil.LoadFromFile(new List<string> { DeviceUtil.GetCurrentPCSerialNumber() }), o => o.SoftwareID == "audio");
 
@@ -188,7 +188,7 @@ namespace MitaLia.Tests
                     "<DeviceActionItem><SoftwareId>fw2</SoftwareId><UrlResult>http://127.0.0.1/fw/fw2.exe</UrlResult></DeviceActionItem>" +
                     "<DeviceActionItem><SoftwareId>fw3</SoftwareId><ExecutableName>fw3.bin</ExecutableName></DeviceActionItem>" +
                     "</ArrayOfDeviceActionItem>"));
-                List<Update> fw = ZalbeRio.GetAllPrinterUpdates();
+                List<Update> fw = OldLogReader.GetAllPrinterUpdates();
                 Assert.Equal(new[] { "fw1.bin", "fw2.exe", "fw3.bin" }, fw.Select(o => o.ExecutableName));
                 Assert.False(File.Exists(printers));
             }

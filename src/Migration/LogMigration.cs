@@ -4,13 +4,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 
-namespace MitaLia.ZalriRen
+namespace MitaLia.Migration
 {
     /// <summary>
     /// Migrates the old action log into per-device saves: PC updates under this PC's serial number,
     /// printer updates under each printer's serial number.
     /// </summary>
-    class GalraZo
+    class LogMigration
     {
         public static void SaveToFile()
         {
@@ -40,7 +40,7 @@ namespace MitaLia.ZalriRen
             {
                 return;
             }
-            List<Update> updates = ZalbeRio.GetAllUpdatesInActionLog(path);
+            List<Update> updates = OldLogReader.GetAllUpdatesInActionLog(path);
             string currentSN = DeviceUtil.GetCurrentPCSerialNumber();
             List<Update> driversUpdates = updates.FindAll(o => o.ActionType == ActionTypeEnum.Update);
             // Update items are moved to the current PC's serial number whatever they were saved
@@ -50,7 +50,7 @@ namespace MitaLia.ZalriRen
                 u.SerialNumber = currentSN;
             });
             List<Update> printDrivers = updates.FindAll(o => o.ActionType == ActionTypeEnum.PrinterDriver);
-            List<Update> fwActions = ZalbeRio.GetAllPrinterUpdates();
+            List<Update> fwActions = OldLogReader.GetAllPrinterUpdates();
             Dictionary<string, List<Update>> printerDic = new Dictionary<string, List<Update>>();
             try
             {

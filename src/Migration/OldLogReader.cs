@@ -7,13 +7,13 @@ using System.Windows.Forms;
 using System.Diagnostics;
 using System.Globalization;
 
-namespace MitaLia.ZalriRen
+namespace MitaLia.Migration
 {
     /// <summary>
     /// Reads the older assistant's saved update records and rebuilds them as Update items, keeping
     /// state, postponement and install history.
     /// </summary>
-    class ZalbeRio
+    class OldLogReader
     {
         /// <summary>
         /// Returns only Update and PrinterDriver items; any parse error ends the loop and returns
