@@ -183,14 +183,14 @@ namespace MitaLia
                 RemovePsi.Arguments = "/Delete /TN \"\\HP\\HP Support Assistant\\" + safeName + "\" /F";
                 RemovePsi.CreateNoWindow = true;
                 RemovePsi.WindowStyle = ProcessWindowStyle.Hidden;
-                using (Process RemoveScanTask = new Process())
+                using (Process removeTaskProcess = new Process())
                 {
-                    RemoveScanTask.StartInfo = RemovePsi;
+                    removeTaskProcess.StartInfo = RemovePsi;
             
-                    RemoveScanTask.Start();
+                    removeTaskProcess.Start();
                     // Waits for schtasks to finish before StopTask, so the stop attempt sees the
                     // result of the delete.
-                    RemoveScanTask.WaitForExit();
+                    removeTaskProcess.WaitForExit();
                     //stop task
                     StopTask(strName);
                 }
@@ -211,15 +211,15 @@ namespace MitaLia
             }
             // Opening the job folder under the root creates it if the open throws. The
             // re-registration below therefore has a folder to write into.
-            ITaskFolder hpAgentFolder = sc.GetFolder("\\");
+            ITaskFolder rootFolder = sc.GetFolder("\\");
             ITaskFolder taskFolder = null;
             try
             {
-                taskFolder = hpAgentFolder.GetFolder("\\HP\\HP Support Assistant");
+                taskFolder = rootFolder.GetFolder("\\HP\\HP Support Assistant");
             }
             catch
             {
-                taskFolder = hpAgentFolder.CreateFolder("\\HP\\HP Support Assistant", null);
+                taskFolder = rootFolder.CreateFolder("\\HP\\HP Support Assistant", null);
             }
 
             try
@@ -305,7 +305,7 @@ namespace MitaLia
             {
 
                 //create the new task
-                createTask(true, SharedCommon.Analysis_TASK_NAME, "", StartTime, geDailyName(), TaskTriggerType.Weekly, strExePath, strExeArgs);
+                createTask(true, SharedCommon.Analysis_TASK_NAME, "", StartTime, getScanDayOfWeekMask(), TaskTriggerType.Weekly, strExePath, strExeArgs);
             }
         }
 
@@ -359,7 +359,7 @@ namespace MitaLia
         /// Maps a 0–6 day setting to the Task Scheduler DaysOfWeek bit mask, Sunday = 0x01 through
         /// Saturday = 0x40. For example, 3 gives 0x08. Any other value falls back to 0x08.
         /// </summary>
-        static Int16 geDailyName()
+        static Int16 getScanDayOfWeekMask()
         {
             switch (SharedCommon.ScanDayofWeekSetting)
             {
@@ -597,7 +597,7 @@ namespace MitaLia
                         {
                             IWeeklyTrigger weeklyTrigger = (IWeeklyTrigger)taskDef.Triggers.Create(trigType);
                             weeklyTrigger.Id = "Weekly";
-                            // A bit mask from geDailyName. Only one day is ever set by the shown
+                            // A bit mask from getScanDayOfWeekMask. Only one day is ever set by the shown
                             // callers.
                             weeklyTrigger.DaysOfWeek = shrDOW;
                             weeklyTrigger.StartBoundary = strStartTime;
