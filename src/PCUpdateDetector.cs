@@ -29,7 +29,7 @@ namespace MitaLia
         {
             // On a 64-bit system, 32-bit programs register in the 32-bit view; the newest version
             // found for a name counts.
-            Dictionary<string, string> texts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, string> versions = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             RegistryView[] views = Environment.Is64BitOperatingSystem ? new[] { RegistryView.Registry64, RegistryView.Registry32 } : new[] { RegistryView.Default };
             foreach (RegistryView view in views)
             {
@@ -47,8 +47,8 @@ namespace MitaLia
                             if (!string.IsNullOrEmpty(displayName) && displayVersion != null)
                             {
                                 string old;
-                                if (!texts.TryGetValue(displayName, out old) || CompareVersions(old, displayVersion) < 0)
-                                    texts[displayName] = displayVersion;
+                                if (!versions.TryGetValue(displayName, out old) || CompareVersions(old, displayVersion) < 0)
+                                    versions[displayName] = displayVersion;
                             }
                         }
                     }
@@ -57,7 +57,7 @@ namespace MitaLia
             return update =>
             {
                 string version;
-                return texts.TryGetValue(update.SoftwareID ?? "", out version) ? version : null;
+                return versions.TryGetValue(update.SoftwareID ?? "", out version) ? version : null;
             };
         }
     }
