@@ -293,7 +293,7 @@ namespace MitaLia
             // exist, today's date is kept on re-registration.
             if (!DoesDORDALIOTaskExist(SharedCommon.Analysis_TASK_NAME))
             {
-                startTime = Convert.ToDateTime(startTime.AddDays(1));
+                startTime = startTime.AddDays(1);
             }
 
             // Only the date is kept from startTime. The hour comes from ScanTimeSetting, with
@@ -396,7 +396,7 @@ namespace MitaLia
                 // day.
                 if (Thread.CurrentThread.CurrentCulture.ToString().StartsWith("ar"))
                 {
-                    DateTime dt = Convert.ToDateTime(DateTime.Now);
+                    DateTime dt = DateTime.Now;
                     DateTimeFormatInfo dateFormat = new CultureInfo("en-US", false).DateTimeFormat;
                     return Convert.ToDateTime(new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second), dateFormat);
                 }
@@ -418,7 +418,7 @@ namespace MitaLia
 
                 if (Thread.CurrentThread.CurrentCulture.ToString().StartsWith("ar"))
                 {
-                    DateTime dt = Convert.ToDateTime(date);
+                    DateTime dt = date;
                     DateTimeFormatInfo dateFormat = new CultureInfo("en-US", false).DateTimeFormat;
                     return Convert.ToDateTime(new DateTime(dt.Year, dt.Month, dt.Day, dt.Hour, dt.Minute, dt.Second), dateFormat);
                 }
