@@ -99,7 +99,7 @@ namespace MitaLia.Tests
 
             Assert.False(result.IsFailed);
             Assert.Equal(requests, _requests.Count);
-            typeof(FileUtil).GetField("_cacheUpdates", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            TestFolder.ClearUpdateCache();
             Assert.Equal("2", FileUtil.LoadFromFileWithoutHistory(new List<string> { PC_SN }).Single(o => o.Guid == guid).CanBeDetected);
         }
 
