@@ -10,7 +10,7 @@ using System.Windows.Media;
 namespace MitaLia
 {
     /// <summary>
-    /// HealthScan.xaml 的交互逻辑
+    /// Interaction logic for HealthScan.xaml
     /// </summary>
     public partial class HealthScan : UserControl
     {

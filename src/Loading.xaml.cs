@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace MitaLia
 {
     /// <summary>
-    /// Loading.xaml 的交互逻辑
+    /// Interaction logic for Loading.xaml
     /// </summary>
     public partial class Loading : UserControl
     {

@@ -12,7 +12,7 @@ using MitaLia.Localization;
 namespace MitaLia
 {
     /// <summary>
-    /// Reboot.xaml 的交互逻辑
+    /// Interaction logic for Reboot.xaml
     /// </summary>
     public partial class Reboot : Window
     {
