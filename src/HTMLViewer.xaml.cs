@@ -154,24 +154,24 @@ namespace MitaLia
             Point contentTopLeft = _placementTarget.TranslatePoint(new Point(0, 0), Owner);
             // Holds the target's width and height, not a point. For example, 200x100 DIPs at 150%
             // scaling become 300x150 device pixels.
-            Point contentBottonLeft = new Point(_placementTarget.ActualWidth, _placementTarget.ActualHeight);
+            Point contentSize = new Point(_placementTarget.ActualWidth, _placementTarget.ActualHeight);
 
             // Converts from device-independent units to device pixels, which ClientToScreen and
             // MoveWindow expect.
             var matrix = ownerSource.CompositionTarget.TransformToDevice;
             contentTopLeft = matrix.Transform(contentTopLeft);
-            contentBottonLeft = matrix.Transform(contentBottonLeft);
+            contentSize = matrix.Transform(contentSize);
 
-            Win32.POINT dPositionpos = new Win32.POINT(contentTopLeft);
+            Win32.POINT screenPosition = new Win32.POINT(contentTopLeft);
 
             // Convert Element top left corner position to Desktop/Screen reference
-            Win32.ClientToScreen(ownerSource.Handle, ref dPositionpos);
+            Win32.ClientToScreen(ownerSource.Handle, ref screenPosition);
 
             //find the size of the element
-            Win32.POINT dPositionSize = new Win32.POINT(contentBottonLeft);
+            Win32.POINT pixelSize = new Win32.POINT(contentSize);
 
             // Move the Popup Window to the good position...
-            Win32.MoveWindow(((HwndSource)PresentationSource.FromVisual(this)).Handle, dPositionpos.X, dPositionpos.Y, dPositionSize.X, dPositionSize.Y, true);
+            Win32.MoveWindow(((HwndSource)PresentationSource.FromVisual(this)).Handle, screenPosition.X, screenPosition.Y, pixelSize.X, pixelSize.Y, true);
       }
 
       #endregion Private methods

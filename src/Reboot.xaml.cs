@@ -38,7 +38,7 @@ namespace MitaLia
             this.Focus();
             // The window handle exists only from SourceInitialized on, so the message hook cannot
             // be attached earlier in the constructor.
-            SourceInitialized += MainWindow_SourceInitialized;
+            SourceInitialized += Reboot_SourceInitialized;
             Loaded += Reboot_Loaded; 
 
             Translations translations = Translations.Instance;
@@ -54,7 +54,7 @@ namespace MitaLia
             tbRestartNeeded.Text = TranslationManager.Instance.GetString("Update_Reboot_Computer");
 
         }
-        private void MainWindow_SourceInitialized(object sender, EventArgs e)
+        private void Reboot_SourceInitialized(object sender, EventArgs e)
         {
             var source = HwndSource.FromHwnd(new WindowInteropHelper(this).Handle);
             if (source != null) source.AddHook(SharedCommon.WindowProc);

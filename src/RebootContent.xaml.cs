@@ -42,7 +42,7 @@ namespace MitaLia
       {
          // "shutdown -r" asks Windows to restart. If Start throws, the application is not shut
          // down below.
-         var Reboot = new Process()
+         var rebootProcess = new Process()
          {
             StartInfo =
             {
@@ -52,7 +52,7 @@ namespace MitaLia
                      WindowStyle = ProcessWindowStyle.Hidden
                    }
                };
-               Reboot.Start();
+               rebootProcess.Start();
 
           // The application exits without waiting for the restart.
           Application.Current.Shutdown();

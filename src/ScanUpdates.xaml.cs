@@ -37,9 +37,9 @@ namespace MitaLia
             this.ucScan.btnNext.Visibility = Visibility.Collapsed;
 
             // Closing the overlay counts as a cancel and runs the same path as the Stop button.
-            this.overlay.Closed += (e, arg) =>
+            this.overlay.Closed += (sender, args) =>
             {
-                this.btnStop_Click(e, arg);
+                this.btnStop_Click(sender, args);
             };
         }
 
