@@ -48,8 +48,7 @@ namespace MitaLia
             AutomationProperties.SetName(this.btnLater, this.btnLater.Content.ToString());
             this.btnRestart.Content = translations.GetTranslationFromKey("POP_RestartNow");
             AutomationProperties.SetName(this.btnRestart, this.btnRestart.Content.ToString());
-            string ProductOverview = TranslationManager.Instance.GetString("GLB_Software_Drivers");
-            tbAppTitle.Text = ProductOverview;
+            tbAppTitle.Text = TranslationManager.Instance.GetString("GLB_Software_Drivers");
             tbReboot.Text = TranslationManager.Instance.GetString("Update_Reboot_Reminder");
             tbRestartNeeded.Text = TranslationManager.Instance.GetString("Update_Reboot_Computer");
 
