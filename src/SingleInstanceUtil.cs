@@ -34,8 +34,8 @@ namespace MitaLia
                 bool firstInstance;
 
                 #region MyRegion For Language switch bug:3745
-                //改回Global，mutex namespace和global pipe namespace保持一致，否则
-                //，如果非admin用户开了service ui，然后切换语言，会导致power app的step 5直接出错ERROR_ACCESS_DENIED 界面显示HPSA已经运行导致失败。
+                //The mutex is Global so that its namespace matches the global pipe namespace. Otherwise,
+                //if a non-admin user opens the service UI and then switches the language, step 5 of the power app fails at once with ERROR_ACCESS_DENIED and the screen shows HPSA as already running.
                 MutexSecurity mutextSecurity = new MutexSecurity();
                 mutextSecurity.AddAccessRule(new MutexAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null), MutexRights.Modify | MutexRights.Synchronize, AccessControlType.Allow));
 
@@ -447,7 +447,7 @@ namespace MitaLia
             }
             catch (Exception ex)
             {
-                isCurUserProc = true;//在出现异常的情况下，直接认为是current user的进程，好过接下来杀掉整个CU进程的情况
+                isCurUserProc = true;//on an exception, the process is taken as the current user's, which is better than then killing the whole CU process
                 if (LogUtil.IsDebug)
                     LogUtil.LogDebugMessage("[ERROR] Checking if the process [ID " + anotherProcessID + "] runs by the current user failed, the new DORDALIO process will exit silently: " + ex.ToString(), LogUtil.IndentType.None);
             }
@@ -483,7 +483,7 @@ namespace MitaLia
                     window.ShowInTaskbar = true;
                     window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                     window.Show();
-                    if (window.WindowState == WindowState.Minimized)//兼容win10客户反馈bug 4599：Update Window on desktop does not appear on top after clicking HP Keyboard Icon
+                    if (window.WindowState == WindowState.Minimized)//for Windows 10: otherwise the Update Window on the desktop does not appear on top after clicking the HP Keyboard Icon
                     {
                         window.WindowState = WindowState.Normal;
                     }
