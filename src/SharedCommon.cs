@@ -169,7 +169,7 @@ namespace MitaLia
                 {
                     // The registry value is tried first. DeviceUtil is consulted only when it is
                     // missing, empty or unreadable.
-                    RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + "HP\\HPActiveSupport");
+                    RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\" + Wow6432NodePrefix() + "HP\\HPActiveSupport");
                     if (regKey != null)
                     {
                         object result = regKey.GetValue("SysID");
@@ -396,16 +396,16 @@ namespace MitaLia
 
                 try
                 {
-                    ManagementBaseObject restorePointthat = mc.GetMethodParameters("CreateRestorePoint");
-                    restorePointthat["Description"] = description;
+                    ManagementBaseObject inParams = mc.GetMethodParameters("CreateRestorePoint");
+                    inParams["Description"] = description;
                     // These are the documented SystemRestore values for an application install
                     // (type 0) and the start of a system change (event 100).
-                    restorePointthat["RestorePointType"] = 0;
-                    restorePointthat["EventType"] = 100;
+                    inParams["RestorePointType"] = 0;
+                    inParams["EventType"] = 100;
 
                     // The method's return object is not inspected, so true means only that the WMI
                     // call did not throw.
-                    object result = mc.InvokeMethod("CreateRestorePoint", restorePointthat, null);
+                    object result = mc.InvokeMethod("CreateRestorePoint", inParams, null);
                     return true;
                 }
                 catch
@@ -436,7 +436,7 @@ namespace MitaLia
         {
             get
             {
-                return @"Software\" + Set64BitPath() + "HP\\HPActiveSupport\\Devices";
+                return @"Software\" + Wow6432NodePrefix() + "HP\\HPActiveSupport\\Devices";
             }
         }
 
@@ -444,7 +444,7 @@ namespace MitaLia
         {
             get
             {
-                return @"Software\" + Set64BitPath() + "HP\\HPActiveSupport\\HPHC";
+                return @"Software\" + Wow6432NodePrefix() + "HP\\HPActiveSupport\\HPHC";
             }
         }
 
@@ -452,7 +452,7 @@ namespace MitaLia
         {
             get
             {
-                return @"Software\" + Set64BitPath();
+                return @"Software\" + Wow6432NodePrefix();
             }
         }
 
@@ -521,12 +521,12 @@ namespace MitaLia
                         {
                             if (LogUtil.IsDebug)
                                 LogUtil.LogDebugMessage("[Info]DORDALIO process state: " + (dordalioProcess.Threads[0].ThreadState == ThreadState.Wait ? dordalioProcess.Threads[0].WaitReason.ToString() : dordalioProcess.Threads[0].ThreadState.ToString()), LogUtil.IndentType.None);
-                            string pid = ProcessAPI.GetSidFromPid(dordalioProcess.Id);
-                            if (!string.IsNullOrEmpty(pid))
+                            string userSid = ProcessAPI.GetSidFromPid(dordalioProcess.Id);
+                            if (!string.IsNullOrEmpty(userSid))
                             {
                                 if (LogUtil.IsDebug)
-                                    LogUtil.LogDebugMessage("[Info]DORDALIO process sid=" + pid, LogUtil.IndentType.None);
-                                _sid = pid;
+                                    LogUtil.LogDebugMessage("[Info]DORDALIO process sid=" + userSid, LogUtil.IndentType.None);
+                                _sid = userSid;
                                 try
                                 {
                                     // Translating to an account name serves only the debug log. A
@@ -602,7 +602,7 @@ namespace MitaLia
         {
             get
             {
-                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + "HP\\DORDALIOTest");
+                RegistryKey regKey = Registry.LocalMachine.OpenSubKey(@"Software\" + Wow6432NodePrefix() + "HP\\DORDALIOTest");
                 if (regKey != null)
                 {
                     object result = regKey.GetValue("RunDailyUpdateEveryTime");
@@ -667,7 +667,7 @@ namespace MitaLia
         /// On 64-bit Windows, the tool's keys live under the 32-bit registry view. This prefix
         /// makes every key path built here point there explicitly.
         /// </summary>
-        private static string Set64BitPath()
+        private static string Wow6432NodePrefix()
         {
             if (!Is64BitSystem)
             {
