@@ -248,7 +248,7 @@ namespace MitaLia
         /// Returns false only when an enclosure's first chassis type is in the desktop list below.
         /// No enclosures, a null ChassisTypes, other types and exceptions all give true.
         /// </summary>
-        public static bool IsNotebookProductAsync()
+        public static bool IsNotebookProduct()
         {
             try
             {
@@ -334,7 +334,7 @@ namespace MitaLia
             default:
             {
                     //get the chassis type from firmware interface.
-                    if (IsNotebookProductAsync())
+                    if (IsNotebookProduct())
                     {
                         charCodeOfDefaultImage = "e804"; //Notebook product image
                     }
@@ -465,12 +465,12 @@ namespace MitaLia
                         {
                             object isRemoved = hklmSn.GetValue("IsRemoveProfile");
                             object nickName = hklmSn.GetValue("NickProfile");
-                            bool isIsRemovedValid = false;
+                            bool isNotRemoved = false;
                             bool isNickNameValid = false;
                             // A missing removed flag counts as not removed.
                             if (isRemoved == null || string.Compare(isRemoved.ToString(), "true", true) != 0)
                             {
-                                isIsRemovedValid = true;
+                                isNotRemoved = true;
                             }
 
                             if (nickName != null && !string.IsNullOrEmpty(nickName.ToString()))
@@ -479,9 +479,9 @@ namespace MitaLia
                             }
                             if (LogUtil.IsDebug)
                             {
-                                LogUtil.LogDebugMessage("Sign in, isNotRemoved=" + isIsRemovedValid.ToString() + " hasName=" + isNickNameValid.ToString(), LogUtil.IndentType.None);
+                                LogUtil.LogDebugMessage("Sign in, isNotRemoved=" + isNotRemoved.ToString() + " hasName=" + isNickNameValid.ToString(), LogUtil.IndentType.None);
                             }
-                            if (isIsRemovedValid && isNickNameValid)
+                            if (isNotRemoved && isNickNameValid)
                             {
                                 return true;
                             }
@@ -490,12 +490,12 @@ namespace MitaLia
                         {
                             object isRemoved = hklmSn.GetValue("IsRemove");
                             object nickName = hklmSn.GetValue("NickName");
-                            bool isIsRemovedValid = false;
+                            bool isNotRemoved = false;
                             bool isNickNameValid = false;
 
                             if (isRemoved == null || string.Compare(isRemoved.ToString(), "true", true) != 0)
                             {
-                                isIsRemovedValid = true;
+                                isNotRemoved = true;
                             }
 
                             if (nickName != null && !string.IsNullOrEmpty(nickName.ToString()))
@@ -504,9 +504,9 @@ namespace MitaLia
                             }
                             if (LogUtil.IsDebug)
                             {
-                                LogUtil.LogDebugMessage("Not sign in, isNotRemoved=" + isIsRemovedValid.ToString() + " hasName=" + isNickNameValid.ToString(), LogUtil.IndentType.None);
+                                LogUtil.LogDebugMessage("Not sign in, isNotRemoved=" + isNotRemoved.ToString() + " hasName=" + isNickNameValid.ToString(), LogUtil.IndentType.None);
                             }
-                            if (isIsRemovedValid && isNickNameValid)
+                            if (isNotRemoved && isNickNameValid)
                             {
                                 return true;
                             }
