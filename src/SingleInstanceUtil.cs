@@ -66,7 +66,7 @@ namespace MitaLia
                     }
                     try
                     {
-                        __lock = File.Create(Path.Combine(_LockPath,SharedCommon.CurrentUserSID));
+                        lockFile = File.Create(Path.Combine(_LockPath,SharedCommon.CurrentUserSID));
                     }
                     catch
                     {
@@ -347,7 +347,7 @@ namespace MitaLia
         }
 
         private static string _LockPath = Path.Combine(SharedCommon.DEVICE_FOLDER_PATH, "__Lock");
-        private static FileStream __lock;
+        private static FileStream lockFile;
 
         /// <summary>
         /// Returns the Sid whose lock file is held open by a running MitaLia, which may be not the current user.
