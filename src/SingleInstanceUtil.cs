@@ -483,7 +483,7 @@ namespace MitaLia
                     window.ShowInTaskbar = true;
                     window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                     window.Show();
-                    if (window.WindowState == WindowState.Minimized)//for Windows 10: otherwise the Update Window on the desktop does not appear on top after clicking the HP Keyboard Icon
+                    if (window.WindowState == WindowState.Minimized)//Windows 10 customer-reported bug 4599: the Update Window on the desktop does not appear on top after clicking the HP Keyboard Icon
                     {
                         window.WindowState = WindowState.Normal;
                     }
