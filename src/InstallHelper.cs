@@ -724,26 +724,26 @@ namespace MitaLia
                 Thread.Sleep(1000 * 1);
             }
 
-            // This local hides the static _exitCode field. The Exited handler writes to this
-            // captured local, so the value read at 654 comes from this run and not from
+            // The Exited handler writes to this captured local, not to the static _exitCode
+            // field, so the value read below comes from this run and not from
             // RunScheduledTask.
-            string _exitCode = "";
+            string installerExitCode = "";
             bool htmCompleted = false;
             if (vtProcess != null)
             {
                 vtProcess.EnableRaisingEvents = true;
                 // The handler is attached after the process may already have exited. WaitForExit
                 // with a timeout returns before async Exited handlers are guaranteed to run, so
-                // _exitCode can still be empty when read at 654. In that case it maps to
-                // FailUnknownReturnCode unless "" is listed.
+                // installerExitCode can still be empty when read below. In that case it maps to
+                // FailUnknownReturnCode.
                 vtProcess.Exited += (sender, e) =>
                 {
                     if (sender is Process _proc)
                     {
-                        _exitCode = _proc.ExitCode.ToString();
+                        installerExitCode = _proc.ExitCode.ToString();
 
                         if (LogUtil.IsDebug)
-                            LogUtil.LogDebugMessage("exite code= " + _exitCode, LogUtil.IndentType.None);
+                            LogUtil.LogDebugMessage("exite code= " + installerExitCode, LogUtil.IndentType.None);
                     }
                 };
                 // return exit code use different method from if use process.ExitCode and before.HasExited
@@ -762,7 +762,7 @@ namespace MitaLia
 
             if (htmCompleted)
             {
-                diSoftPaq.SPExitCode = _exitCode;
+                diSoftPaq.SPExitCode = installerExitCode;
                 SetMappingInstallationResult(diSoftPaq);
 
                 // for UWP package, need wait
