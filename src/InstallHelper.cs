@@ -881,14 +881,14 @@ namespace MitaLia
                 #endregion
 
                 DateTime startCheck = DateTime.Now;
-                Process containerProcess = null;
+                Process consentProcess = null;
                 bool consentInvoked = false;
                 int UACExitCode = 0;
                 while (true)
                 {
                     // consent is the UAC prompt process. Its exit code is captured so that a
                     // declined elevation can be returned when the installer never appears.
-                    containerProcess = Process.GetProcessesByName("consent").FirstOrDefault();
+                    consentProcess = Process.GetProcessesByName("consent").FirstOrDefault();
                     process = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(filePath)).FirstOrDefault();
                     if (process != null)
                     {
@@ -897,7 +897,7 @@ namespace MitaLia
                     // Seconds is the 0-59 component of the elapsed time, so the 15-second limit is
                     // measured within each minute, not as a total. While a consent process exists,
                     // the loop never times out and keeps waiting for the installer to appear.
-                    if (containerProcess == null && (DateTime.Now - startCheck).Seconds
+                    if (consentProcess == null && (DateTime.Now - startCheck).Seconds
                         > ((SharedCommon.ScanMode == ScanType.Manual) ? 15 : 15))
                     {
                         break;
@@ -906,11 +906,11 @@ namespace MitaLia
                     {
                         try
                         {
-                            if (containerProcess != null)
+                            if (consentProcess != null)
                             {
                                 consentInvoked = true;
-                                containerProcess.EnableRaisingEvents = true;
-                                containerProcess.Exited += (sender, e) =>
+                                consentProcess.EnableRaisingEvents = true;
+                                consentProcess.Exited += (sender, e) =>
                                 {
                                     if (LogUtil.IsDebug) LogUtil.LogDebugMessage("UAC Process exit", LogUtil.IndentType.None);
                                     if (sender is Process _proc) 
