@@ -1191,13 +1191,13 @@ namespace MitaLia
                 LogUtil.LogDebugMessage("Start decompress " + decompressType, LogUtil.IndentType.None);
             }
             bool decompressSuccess = false;
-            string tmpfolder1 = Path.Combine(downloadFolder, "tmp");
-            string tmpfolder2 = Path.Combine(tmpfolder1, Guid.NewGuid().ToString("n").Substring(0, 8));
-            string sourceTmpFile = Path.Combine(tmpfolder2, fileName);
-            FileUtil.DeleteFolder(tmpfolder1);
+            string tmpRoot = Path.Combine(downloadFolder, "tmp");
+            string tmpFolder = Path.Combine(tmpRoot, Guid.NewGuid().ToString("n").Substring(0, 8));
+            string sourceTmpFile = Path.Combine(tmpFolder, fileName);
+            FileUtil.DeleteFolder(tmpRoot);
             try
             {
-                Directory.CreateDirectory(tmpfolder2);
+                Directory.CreateDirectory(tmpFolder);
                 if (Directory.Exists(decompressFolder))
                 {
                     FileUtil.DeleteFolder(decompressFolder);
@@ -1233,7 +1233,7 @@ namespace MitaLia
                     LogUtil.LogDebugMessage("Exception in ExtractSoftPaq: " + ex.Message, LogUtil.IndentType.None);
                 }
             }
-            FileUtil.DeleteFolder(tmpfolder1);
+            FileUtil.DeleteFolder(tmpRoot);
             return decompressSuccess;
         }
 
