@@ -339,9 +339,7 @@ namespace MitaLia
                         {
                             //install softpaq here
 
-                            string exitcode = RunScheduledTask(path, "");
-
-                            diSoftPaq.SPExitCode = exitcode;
+                            diSoftPaq.SPExitCode = RunScheduledTask(path, "");
 
                             SetMappingInstallationResult(diSoftPaq);
                         }
@@ -798,9 +796,7 @@ namespace MitaLia
             {
                 //install softpaq here
 
-                string exitcode = RunScheduledTask(filePath, command);
-
-                diSoftPaq.SPExitCode = exitcode;
+                diSoftPaq.SPExitCode = RunScheduledTask(filePath, command);
 
                 SetMappingInstallationResult(diSoftPaq);
             }
