@@ -1616,7 +1616,7 @@ namespace MitaLia
                     // a process change the foreground window only in limited cases, and recent
                     // input from the caller is one of them.
                     keybd_event(VK_LCONTROL, 0x45, EXTENDEDKEY, 0);
-                    keybd_event(VK_LCONTROL, 0x45, (uint)(EXTENDEDKEY | KEYUP), 0);
+                    keybd_event(VK_LCONTROL, 0x45, EXTENDEDKEY | KEYUP, 0);
                     SetForegroundWindow(mainuiHandle);
 
                     IntPtr foregroundWindHandle = GetForegroundWindow();
