@@ -22,7 +22,7 @@ namespace MitaLia
 
     class InstallHelper
     {
-        #region Firewall Monitor Type s
+        #region App visibility types
 
         public enum HRESULT : long
         {
