@@ -84,10 +84,10 @@ namespace MitaLia
                         Directory.CreateDirectory(SharedCommon.DEVICE_FOLDER_PATH);
                     }
                     var jss = new JavaScriptSerializer();
-                    var encrypteAgain = DataProtectUtil.Encrypt(jss.Serialize(dordalioUpdateData));
+                    var encryptedSummary = DataProtectUtil.Encrypt(jss.Serialize(dordalioUpdateData));
                     // The summary is written before the settings. If the second write fails, the
                     // retry rewrites both.
-                    File.WriteAllText(SharedCommon.UPDATE_SIMPLE_FILE_PATH, encrypteAgain);
+                    File.WriteAllText(SharedCommon.UPDATE_SIMPLE_FILE_PATH, encryptedSummary);
 
                     var encryptText = DataProtectUtil.Encrypt(jss.Serialize(dordalioUpdateSetting));
                     File.WriteAllText(SharedCommon.UPDATE_SETTING_FILE_PATH, encryptText);
@@ -634,7 +634,7 @@ namespace MitaLia
 
                                 List<Update> updates = LoadHistoryUpdates(device.Updates);
 
-                                var updatesTemp = new List<Update>();
+                                var openUpdates = new List<Update>();
 
                                 foreach (var item in updates)
                                 {
@@ -667,7 +667,7 @@ namespace MitaLia
                                                     LogUtil.LogDebugMessage("Add to save", LogUtil.IndentType.None);
                                                 }
 
-                                                updatesTemp.Add(item);
+                                                openUpdates.Add(item);
                                             }
 
                                             // Rows from the current PC match on software id alone.
@@ -734,11 +734,11 @@ namespace MitaLia
                                     }
                                 }
 
-                                if (updatesTemp.Count > 0)
+                                if (openUpdates.Count > 0)
                                 {
                                     // The lowest ActionImportance among open items sets the device
                                     // alert. -1 means no open items.
-                                    var alert = updatesTemp.Min(o => o.ActionImportance);
+                                    var alert = openUpdates.Min(o => o.ActionImportance);
 
                                     deviceUpdateSetting.AlertStatus = (byte)alert;
                                 }
@@ -1117,7 +1117,7 @@ namespace MitaLia
             {
                 // The owner becomes the Administrators group, and any rule granting Delete or
                 // ChangePermissions is removed, whoever it applies to.
-                var NTAccount = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+                var adminSid = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
                 var worldSid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
                 FileSystemSecurity accessControl = null;
 
@@ -1130,10 +1130,10 @@ namespace MitaLia
                     accessControl = Directory.GetAccessControl(FileOrFolderName);
                 }
 
-                if (accessControl.GetOwner(typeof(SecurityIdentifier)) != NTAccount)
+                if (accessControl.GetOwner(typeof(SecurityIdentifier)) != adminSid)
                 {
                     //update file's ACL Owner to Administrator
-                    accessControl.SetOwner(NTAccount);
+                    accessControl.SetOwner(adminSid);
                 }
 
                 // Remove edit / delete permissions
@@ -1154,12 +1154,12 @@ namespace MitaLia
                 // inherited by subfolders. Files grant only Administrators full control.
                 if (info == null)
                 {
-                    accessControl.AddAccessRule(new FileSystemAccessRule(NTAccount, FileSystemRights.FullControl, InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
+                    accessControl.AddAccessRule(new FileSystemAccessRule(adminSid, FileSystemRights.FullControl, InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
                     accessControl.AddAccessRule(new FileSystemAccessRule(worldSid, FileSystemRights.ReadAndExecute, InheritanceFlags.ContainerInherit, PropagationFlags.None, AccessControlType.Allow));
                 }
                 else
                 {
-                    accessControl.AddAccessRule(new FileSystemAccessRule(NTAccount, FileSystemRights.FullControl, AccessControlType.Allow));
+                    accessControl.AddAccessRule(new FileSystemAccessRule(adminSid, FileSystemRights.FullControl, AccessControlType.Allow));
                 }
 
                 // Inheritance is turned off without copying inherited rules, so only the explicit
