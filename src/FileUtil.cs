@@ -116,8 +116,7 @@ namespace MitaLia
                 var readData = DecryptUpdateFile();
                 readData.AutoInstall = autoInstall;
 
-                var saveResult = EncryptUpdateFile(readData);
-                return saveResult;
+                return EncryptUpdateFile(readData);
             }
             catch (Exception ex)
             {

@@ -158,9 +158,7 @@ namespace MitaLia.Migration
 
                                     if (resultEle != null)
                                     {
-                                        string resultStr = resultEle.InnerText;
-                                        IssueResult result = (IssueResult)Enum.Parse(typeof(IssueResult), resultStr);
-                                        action.Result = result;
+                                        action.Result = (IssueResult)Enum.Parse(typeof(IssueResult), resultEle.InnerText);
                                     }
 
                                     if (severityEle != null)
@@ -527,8 +525,7 @@ namespace MitaLia.Migration
                     }
                     if (!string.IsNullOrEmpty(isInstalled))
                     {
-                        IssueResult result = (IssueResult)Enum.Parse(typeof(IssueResult), isInstalled);
-                        history.Result = result;
+                        history.Result = (IssueResult)Enum.Parse(typeof(IssueResult), isInstalled);
                         // History is kept only for items with a title, and only when a return code
                         // was found.
                         if (!string.IsNullOrEmpty(action.Symptom))
