@@ -83,12 +83,12 @@ namespace MitaLia.Migration
                 {
                     if (!fwActions.Exists(o => o.SerialNumber == issue.SerialNumber && o.SoftwareID == issue.SoftwareID))
                     {
-                        string signature = issue.SerialNumber;
-                        if (!printerDic.Keys.Contains(signature))
+                        string printerSN = issue.SerialNumber;
+                        if (!printerDic.Keys.Contains(printerSN))
                         {
-                            printerDic[signature] = new List<Update>();
+                            printerDic[printerSN] = new List<Update>();
                         }
-                        printerDic[signature].Add(issue);
+                        printerDic[printerSN].Add(issue);
                     }
                 }
             }

@@ -517,15 +517,15 @@ namespace MitaLia.Migration
                         exitCode = exitEle == null ? "" : exitEle.InnerText;
                     }
                     history.ExiteCode = exitCode;
-                    string isInstalled = resultEle == null ? "" : resultEle.InnerText;
-                    if (string.IsNullOrEmpty(isInstalled))
+                    string returnCode = resultEle == null ? "" : resultEle.InnerText;
+                    if (string.IsNullOrEmpty(returnCode))
                     {
-                        XmlElement c4Ele = actionNode["RETURNCODE"];
-                        isInstalled = c4Ele == null ? "" : c4Ele.InnerText;
+                        XmlElement actionReturnCodeEle = actionNode["RETURNCODE"];
+                        returnCode = actionReturnCodeEle == null ? "" : actionReturnCodeEle.InnerText;
                     }
-                    if (!string.IsNullOrEmpty(isInstalled))
+                    if (!string.IsNullOrEmpty(returnCode))
                     {
-                        history.Result = (IssueResult)Enum.Parse(typeof(IssueResult), isInstalled);
+                        history.Result = (IssueResult)Enum.Parse(typeof(IssueResult), returnCode);
                         // History is kept only for items with a title, and only when a return code
                         // was found.
                         if (!string.IsNullOrEmpty(action.Symptom))
