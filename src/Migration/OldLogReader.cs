@@ -50,9 +50,9 @@ namespace MitaLia.Migration
                     XmlNode root = null;
                     // Only the first Actions element is read; each of its children is one saved
                     // item.
-                    object nodes = xmlDoc.GetElementsByTagName("Actions");
+                    XmlNodeList nodes = xmlDoc.GetElementsByTagName("Actions");
                     if (nodes != null)
-                        root = ((XmlNodeList)nodes)[0];
+                        root = nodes[0];
                     if (root != null)
                     {
                         int num = root.ChildNodes.Count;
@@ -275,9 +275,9 @@ namespace MitaLia.Migration
                     XmlDocument xmlDoc = new XmlDocument();
                     xmlDoc.LoadXml(content);
                     XmlNode root = null;
-                    object nodes = xmlDoc.GetElementsByTagName("ArrayOfDeviceActionItem");
+                    XmlNodeList nodes = xmlDoc.GetElementsByTagName("ArrayOfDeviceActionItem");
                     if (nodes != null)
-                        root = ((XmlNodeList)nodes)[0];
+                        root = nodes[0];
                     if (root != null)
                     {
                         int num = root.ChildNodes.Count;
