@@ -63,7 +63,7 @@ namespace MitaLia
             char[] installlevel = SharedCommon.InstallLevel.ToCharArray();
             if (installlevel.Length != 7)
             {
-                SharedCommon.InstallLevel = "1011111";
+                SharedCommon.InstallLevel = SharedCommon.DEFAULT_INSTALL_OPTIONS;
                 installlevel = SharedCommon.InstallLevel.ToCharArray();
             }
             
@@ -212,7 +212,7 @@ namespace MitaLia
                 char[] installlevel = SharedCommon.InstallLevel.ToCharArray();
                 if (installlevel.Length != 7)
                 {
-                    installlevel = "1011111".ToCharArray();
+                    installlevel = SharedCommon.DEFAULT_INSTALL_OPTIONS.ToCharArray();
                 }
                 chkBIOS.IsChecked = (installlevel[1] == '0' ? false : true);
                 chkVideo.IsChecked = (installlevel[2] == '0' ? false : true);
@@ -278,7 +278,7 @@ namespace MitaLia
             char[] installlevel = SharedCommon.InstallLevel.ToCharArray();
             if (installlevel.Length != 7)
             {
-                installlevel = "1011111".ToCharArray();
+                installlevel = SharedCommon.DEFAULT_INSTALL_OPTIONS.ToCharArray();
             }
             installlevel[index] = value ? '1' : '0';
             SharedCommon.InstallLevel = new string(installlevel);
@@ -293,9 +293,7 @@ namespace MitaLia
 
         private void lbResotre_Click(object sender, RoutedEventArgs e)
         {
-            string Setting = "1011111";
-
-            char[] install_level = Setting.ToCharArray();
+            char[] install_level = SharedCommon.DEFAULT_INSTALL_OPTIONS.ToCharArray();
 
             // Assigning IsChecked raises no Click, so no per-box handler runs. The string is
             // written directly below instead.
@@ -306,7 +304,7 @@ namespace MitaLia
             chkPrinter.IsChecked = (install_level[4] == '0' ? false : true);
             chkNetwork.IsChecked = (install_level[5] == '0' ? false : true);
             chkPlaceholder.IsChecked = (install_level[6] == '0' ? false : true);
-            SharedCommon.InstallLevel = "1011111";
+            SharedCommon.InstallLevel = SharedCommon.DEFAULT_INSTALL_OPTIONS;
             if (Application.Current.MainWindow is MainWindow)
             {
                 SharedCommon.InstallLevelInReg = SharedCommon.InstallLevel;

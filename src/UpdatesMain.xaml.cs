@@ -630,7 +630,7 @@ namespace MitaLia
                 // critical, all categories on.
                 if (installLevel.Length != 7)
                 {
-                    installLevel = "1011111".ToCharArray();
+                    installLevel = SharedCommon.DEFAULT_INSTALL_OPTIONS.ToCharArray();
                 }
 
                 if (LogUtil.IsDebug)
