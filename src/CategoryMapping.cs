@@ -24,14 +24,14 @@ namespace MitaLia
             // fill the client's UpdateCategory.json content temp memory to speed up queries.
             if (null == _categoryMappings)
             {
-                string requirementContent = Encoding.UTF8.GetString(Resource.UpdateCategory);
-                requirementContent = requirementContent.Replace("\r\n", string.Empty);
+                string mappingJson = Encoding.UTF8.GetString(Resource.UpdateCategory);
+                mappingJson = mappingJson.Replace("\r\n", string.Empty);
 
                 // Drops everything before the first '[' so the text parses as a JSON array;
                 // content without '[' throws here.
-                requirementContent = requirementContent.Substring(requirementContent.IndexOf("["));
-                JavaScriptSerializer Serializer = new JavaScriptSerializer();
-                _categoryMappings = Serializer.Deserialize<List<CategoryMapping>>(requirementContent);
+                mappingJson = mappingJson.Substring(mappingJson.IndexOf("["));
+                JavaScriptSerializer serializer = new JavaScriptSerializer();
+                _categoryMappings = serializer.Deserialize<List<CategoryMapping>>(mappingJson);
             }
 
             resourcecategory = "";

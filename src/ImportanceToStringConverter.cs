@@ -13,8 +13,8 @@ namespace MitaLia
         {
             string label = "";
             if (value == null) return "";
-            var actionType = (ActionImportanceEnum)value;
-            switch (actionType)
+            var importance = (ActionImportanceEnum)value;
+            switch (importance)
             {
                 case ActionImportanceEnum.Critical:
                     label = "Critical";

@@ -29,7 +29,7 @@ namespace MitaLia
     public partial class UpdatesMain : System.Windows.Controls.UserControl
     {
         readonly MainWindow _mainWindow;
-        MouseButtonEventHandler _handler;
+        MouseButtonEventHandler _clickOutsideHandler;
         /// <summary>
         /// Static, so the history expander's open state carries over to new instances and reloads.
         /// </summary>
@@ -79,7 +79,7 @@ namespace MitaLia
             SizeChanged += UpdatesMain_SizeChanged;
             ChangeLayout(Application.Current.MainWindow.Width);
 
-            _handler = new MouseButtonEventHandler(HandleClickOutsideOfControl);
+            _clickOutsideHandler = new MouseButtonEventHandler(HandleClickOutsideOfControl);
             _mainWindow = Application.Current.MainWindow as MainWindow;
 
             _loadWorker = new BackgroundWorker();
@@ -924,7 +924,7 @@ namespace MitaLia
             // PreviewMouseDownOutsideCapturedElement. The handler is registered with
             // handledEventsToo set to true.
             Mouse.Capture(epInstall, CaptureMode.SubTree);
-            this.AddHandler(Mouse.PreviewMouseDownOutsideCapturedElementEvent, _handler, true);
+            this.AddHandler(Mouse.PreviewMouseDownOutsideCapturedElementEvent, _clickOutsideHandler, true);
         }
 
         private void epInstall_Collapsed(object sender, RoutedEventArgs e)
@@ -948,7 +948,7 @@ namespace MitaLia
                 }));
 
             Mouse.Capture(epInstall, CaptureMode.SubTree);
-            this.AddHandler(Mouse.PreviewMouseDownOutsideCapturedElementEvent, _handler, true);
+            this.AddHandler(Mouse.PreviewMouseDownOutsideCapturedElementEvent, _clickOutsideHandler, true);
         }
 
         /// <summary>
@@ -960,7 +960,7 @@ namespace MitaLia
             epInstall.IsExpanded = false;
             puRemind.IsOpen = false;
             epInstall.ReleaseMouseCapture();
-            this.RemoveHandler(Mouse.PreviewMouseDownOutsideCapturedElementEvent, _handler);
+            this.RemoveHandler(Mouse.PreviewMouseDownOutsideCapturedElementEvent, _clickOutsideHandler);
         }
 
         private void cbAll_Click(object sender, RoutedEventArgs e)
