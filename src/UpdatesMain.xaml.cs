@@ -484,9 +484,7 @@ namespace MitaLia
         /// </summary>
         void Worker_DoWork(object sender, DoWorkEventArgs e)
         {
-            List<Update> updateList = new List<Update>();
-            updateList = FileUtil.LoadFromFile(new List<string> { SharedCommon.SerialNumberToScan });
-            e.Result = updateList;
+            e.Result = FileUtil.LoadFromFile(new List<string> { SharedCommon.SerialNumberToScan });
 
             // The device picture: a local file is used as it is, a link is downloaded once into
             // the device's folder. On failure the path stays empty and the default text shows.
@@ -841,8 +839,6 @@ namespace MitaLia
             puRemind.IsOpen = false;
 
             List<Update> updateList = new List<Update>();
-            var userSelectedUpdates = _activeUpdateList.Where(o => o.IsSelected)
-                .Select(o => o.Update);
 
             foreach (var o in _activeUpdateList)
             {
@@ -885,7 +881,6 @@ namespace MitaLia
             epInstall.IsExpanded = false;
             puRemind.IsOpen = false;
             List<Update> updateList = new List<Update>();
-            var userSelectedUpdates = _activeUpdateList.Where(o => o.IsSelected).Select(o => o.Update);
 
             foreach (var o in _activeUpdateList)
             {
