@@ -21,7 +21,7 @@ namespace MitaLia
         {
             string resourcecategory;
 
-            // fill the client's UpdateCategory.json content temp memory to speed up queries.
+            // Keep the UpdateCategory.json content in memory to speed up later queries.
             if (null == _categoryMappings)
             {
                 string mappingJson = Encoding.UTF8.GetString(Resource.UpdateCategory);
@@ -39,7 +39,7 @@ namespace MitaLia
             {
                 foreach (string map in cate.Map)
                 {
-                    // string.Replace used just to make SSF ids of software client compatible with UpdateCategory.josn.
+                    // string.Replace used just to make SSF ids of software client compatible with UpdateCategory.json.
                     string strmap1 = map.Replace(" - ", "-");
                     string strmap2 = strmap1.Replace(", ", ",");
                     if (map == raw || strmap1 == raw || strmap2 == raw)

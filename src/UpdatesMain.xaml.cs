@@ -852,7 +852,7 @@ namespace MitaLia
                     update.StatusChangeDate = DateTime.UtcNow;
                     updateList.Add(update);
 
-                    // send issue log of notifying
+                    // Send the update log for this change
                     ReportUtil.SendUpdateIISLog(update, false);
                 }
             }
@@ -894,7 +894,7 @@ namespace MitaLia
                     update.StatusChangeDate = DateTime.UtcNow;
                     updateList.Add(update);
 
-                    // send issue log of notifying
+                    // Send the update log for this change
                     ReportUtil.SendUpdateIISLog(update, false);
                 }
             }
