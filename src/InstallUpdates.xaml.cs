@@ -57,8 +57,8 @@ namespace MitaLia
         {
             if (SharedCommon.IsInstalling)
             {
-                var alertOverlay = Application.Current.MainWindow as MainWindow;
-                alertOverlay.ccAlertOverlay.Content = new AlertBox();
+                var mainWindow = Application.Current.MainWindow as MainWindow;
+                mainWindow.ccAlertOverlay.Content = new AlertBox();
             }
             else if (_isFinished || _isCancelled)
             {
@@ -88,14 +88,14 @@ namespace MitaLia
             ucInstall.ExcutingStep = 1;
             _downloadList = new List<object>();
             _installList = new List<Update>();
-            foreach (var temp in updateList)
+            foreach (var update in updateList)
             {
-                if (!temp.ExceptionSP)
+                if (!update.ExceptionSP)
                 {
-                    temp.Result = IssueResult.NewDetected;
-                    temp.Auto = (SharedCommon.ScanMode == ScanType.Manual) ? "0" : "1";
-                    _installList.Add(temp);
-                    _downloadList.Add(new DownloadItem() { Title = temp.Symptom, DownloadPercentage = 0 });
+                    update.Result = IssueResult.NewDetected;
+                    update.Auto = (SharedCommon.ScanMode == ScanType.Manual) ? "0" : "1";
+                    _installList.Add(update);
+                    _downloadList.Add(new DownloadItem() { Title = update.Symptom, DownloadPercentage = 0 });
                 }
             }
             ucInstall.UpdateList = _downloadList;
@@ -192,10 +192,10 @@ namespace MitaLia
                 }
             }
 
-            var updateList = _installList.Count;
-            if (updateList > 0)
+            var updateCount = _installList.Count;
+            if (updateCount > 0)
             {
-                for (int i = 0; i < updateList; i++)
+                for (int i = 0; i < updateCount; i++)
                 {
                     _installUpdatesNumber = i;
                     SharedCommon.UpdateUI(() => { ucInstall.btnStop.IsEnabled = true; });
