@@ -254,9 +254,7 @@ namespace MitaLia
                                         LogUtil.LogDebugMessage("Download is OK and not cancelled.");
                                     }
 
-                                    bool silentNeedShowUI = isLoudInstall;
-
-                                    if (silentNeedShowUI)
+                                    if (isLoudInstall)
                                     {
                                         _installList[i].IsPending = true;
                                         List<Update> updatesList = new List<Update>() { _installList[i] };
@@ -264,7 +262,7 @@ namespace MitaLia
                                         FileUtil.SaveUpdateResult();
                                     }
 
-                                    InstallSoftpaq(_installList[i], silentNeedShowUI, downloadItem);
+                                    InstallSoftpaq(_installList[i], isLoudInstall, downloadItem);
                                 }
 
 
@@ -370,8 +368,7 @@ namespace MitaLia
                     var filePaths = Directory.GetFiles(directory);
                     foreach (var filePath in filePaths)
                     {
-                        var temp = string.Compare(Path.GetFileName(filePath), downloadItem.ExecutableName);
-                        if (temp == 0)
+                        if (string.Compare(Path.GetFileName(filePath), downloadItem.ExecutableName) == 0)
                         {
                             alreadyDownloaded = true;
                             downloadItem.TempDirectory = directory + "\\";
@@ -541,8 +538,7 @@ namespace MitaLia
             {
                 LogUtil.LogDebugMessage("Check sp file version.");
             }
-            var regEX = Regex.IsMatch(Path.GetFileName(localFilePath), @"^sp\d+.exe$", RegexOptions.IgnoreCase);
-            if (regEX)
+            if (Regex.IsMatch(Path.GetFileName(localFilePath), @"^sp\d+.exe$", RegexOptions.IgnoreCase))
             {
                 var fileVersionInfo = FileVersionInfo.GetVersionInfo(localFilePath);
                 if (LogUtil.IsDebug)
