@@ -531,7 +531,7 @@ namespace MitaLia
 			//for update step only
 			//Because don't know how many updates might be installing and it is different from various system
 			//so get the updates items count and then create status image,panel,texts dynamically during [loaded panel]
-			if (ExcutingStep == 1)
+			if (ExcutingStep == (int)Global.StepStatus.STEP_1_CONNECT_SERVER)
 			{
 				_totalupdates = UpdatePanelItems.Items.Count;
 				// The step numbers run 1–3 for the fixed steps and then 4.._totalupdates+3 for the
@@ -557,7 +557,7 @@ namespace MitaLia
 		/// </summary>
 		private void Item_Loaded(object sender, RoutedEventArgs e)
 		{
-			if (ExcutingStep == 1)
+			if (ExcutingStep == (int)Global.StepStatus.STEP_1_CONNECT_SERVER)
 			{
 
 				TextBlock item = sender as TextBlock;

@@ -45,7 +45,7 @@ namespace MitaLia
             AutomationProperties.SetName(ucInstall.btnNext, ucInstall.btnNext.Content.ToString());
             ucInstall.btnStop.Content = Translations.Instance.GetTranslationFromKey("GLB_CancelButtonText");
             AutomationProperties.SetName(ucInstall.btnStop, ucInstall.btnStop.Content.ToString());
-            _hideStep = (SharedCommon.SystemRestoreEnabled) ? 0 : 3;
+            _hideStep = (SharedCommon.SystemRestoreEnabled) ? 0 : (int)Global.StepStatus.STEP_3_CREATE_RESTORE_POINT;
             ucInstall.HideStep = _hideStep;
         }
 
@@ -85,7 +85,7 @@ namespace MitaLia
             _fromActiveList = isActive;
             tbTitle.Text = Translations.Instance.GetTranslationFromKey("UPD_Installation_in_progress");
             ucInstall.btnNext.Visibility = Visibility.Hidden;
-            ucInstall.ExcutingStep = 1;
+            ucInstall.ExcutingStep = (int)Global.StepStatus.STEP_1_CONNECT_SERVER;
             _downloadList = new List<object>();
             _installList = new List<Update>();
             foreach (var update in updateList)
@@ -167,20 +167,20 @@ namespace MitaLia
             var isInternetConnected = WebUtil.IsInternetConnected();
             if (!_isCancelled)
             {
-                UpdateUIStep(2, isInternetConnected);
+                UpdateUIStep((int)Global.StepStatus.STEP_2_CHECKING_DISK_SPACE, isInternetConnected);
 
                 //Disk space checking
                 var hasMoreDiskSpace = WebUtil.HasMoreDiskSpace(size);
                 if (!_isCancelled)
                 {
-                    if (_hideStep == 3)
+                    if (_hideStep == (int)Global.StepStatus.STEP_3_CREATE_RESTORE_POINT)
                     {
-                        UpdateUIStep(3, hasMoreDiskSpace);
+                        UpdateUIStep((int)Global.StepStatus.STEP_3_CREATE_RESTORE_POINT, hasMoreDiskSpace);
                         UpdateUIStep(4, true);
                     }
                     else
                     {
-                        UpdateUIStep(3, hasMoreDiskSpace);
+                        UpdateUIStep((int)Global.StepStatus.STEP_3_CREATE_RESTORE_POINT, hasMoreDiskSpace);
 
                         //Create system restore point
                         bool restorePointCreated = SharedCommon.CreateRestorePoint("GARRIRA Applying updates");
