@@ -36,7 +36,7 @@ namespace MitaLia
 		static Storyboard _doneStoryboard;
 
 
-		static SolidColorBrush _blueanimation;
+		static SolidColorBrush _blueColor;
 		static Color _defaultcolor;
 		static SolidColorBrush _greyColor;
 
@@ -109,7 +109,7 @@ namespace MitaLia
 			_installingStoryboard = ((Storyboard)FindResource("Analysis"));
 			_doneStoryboard = ((Storyboard)FindResource("Done"));
 
-			_blueanimation = (SolidColorBrush)FindResource("Font_color_Blue");
+			_blueColor = (SolidColorBrush)FindResource("Font_color_Blue");
 			_defaultcolor = (Color)FindResource("default panel color");
 			_greyColor = (SolidColorBrush)FindResource("Font_color_grey");
 
@@ -147,8 +147,8 @@ namespace MitaLia
 			_step3TextNarrator = tbStep3;
 
 			// Step 1 is highlighted from construction, before any ExcutingStep value arrives.
-			_step1Image.Foreground = _blueanimation;
-			_step1Text.Foreground = _blueanimation;
+			_step1Image.Foreground = _blueColor;
+			_step1Text.Foreground = _blueColor;
 		}
 
 		#endregion
@@ -309,8 +309,8 @@ namespace MitaLia
 					_downloadingStoryboard.Remove();
 					_doneStoryboard.Remove();
 					_step1Text.Foreground = _greyColor;
-					_step2Image.Foreground = _blueanimation;
-					_step2Text.Foreground = _blueanimation;
+					_step2Image.Foreground = _blueColor;
+					_step2Text.Foreground = _blueColor;
 				}
 				else if (step == (int)Global.StepStatus.STEP_3_CREATE_RESTORE_POINT)
 				{
@@ -321,8 +321,8 @@ namespace MitaLia
 					_downloadingStoryboard.Remove();
 					_doneStoryboard.Remove();
 					_step2Text.Foreground = _greyColor;
-					_step3Image.Foreground = _blueanimation;
-					_step3Text.Foreground = _blueanimation;
+					_step3Image.Foreground = _blueColor;
+					_step3Text.Foreground = _blueColor;
 				}
 				else if (step == _laststep + 1)
 				{
@@ -356,8 +356,8 @@ namespace MitaLia
 					}
 					if (IsRowBuilt(index))
 					{
-						_updateImages[index].Foreground = _blueanimation;
-						_updateTexts[index].Foreground = _blueanimation;
+						_updateImages[index].Foreground = _blueColor;
+						_updateTexts[index].Foreground = _blueColor;
 						_lastupdateIndex = index;
 						_progressBars[index].Visibility = Visibility.Visible;
 					}
@@ -505,7 +505,7 @@ namespace MitaLia
 		{
 			//set default step icon image state and text
 			_step1TextNarrator.Focus();
-			_step1Image.Foreground = _blueanimation;
+			_step1Image.Foreground = _blueColor;
 			_step2Image.Foreground = _greyColor;
 			_step3Image.Foreground = _greyColor;
 
