@@ -879,7 +879,7 @@ namespace MitaLia
                 {
                     tempList.Add(update);
                 }
-                else if (update.LoudFailCount <= 3 && !installSucceeded && update.CanBeDetected == "0")
+                else if (update.LoudFailCount <= SharedCommon.UPDATE_INSTALL_RETRY_COUNT && !installSucceeded && update.CanBeDetected == "0")
                 {
                     tempList.Add(update);
                 }

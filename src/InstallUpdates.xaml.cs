@@ -149,10 +149,10 @@ namespace MitaLia
                 bool isManualBios = softPaqItem.IsBiosException && SharedCommon.ScanMode == ScanType.Manual;
                 bool isManualCancelTimoutBefore = SharedCommon.ScanMode == ScanType.Manual && _loudInstallList.Contains(softPaqItem.Guid);
                 bool isLoudInstall = string.IsNullOrEmpty(softPaqItem.SilentInstallString) || isManualCancelTimoutBefore || isManualBios
-                    || softPaqItem.SilentFailCount > 3
-                    || softPaqItem.CancelCount > 3
-                    || softPaqItem.LoudFailCount > 3
-                    || softPaqItem.TimeoutCount > 3;
+                    || softPaqItem.SilentFailCount > SharedCommon.UPDATE_INSTALL_RETRY_COUNT
+                    || softPaqItem.CancelCount > SharedCommon.UPDATE_INSTALL_RETRY_COUNT
+                    || softPaqItem.LoudFailCount > SharedCommon.UPDATE_INSTALL_RETRY_COUNT
+                    || softPaqItem.TimeoutCount > SharedCommon.UPDATE_INSTALL_RETRY_COUNT;
                 if (LogUtil.IsDebug)
                 {
                     LogUtil.LogDebugMessage("update:" + softPaqItem.Symptom);
@@ -763,7 +763,7 @@ namespace MitaLia
                             saveItem.LoudFailCount = 0;
                             saveItem.SilentFailCount = 0;
                         }
-                        else if (saveItem.LoudFailCount <= 3 && saveItem.Result != IssueResult.Skipped)
+                        else if (saveItem.LoudFailCount <= SharedCommon.UPDATE_INSTALL_RETRY_COUNT && saveItem.Result != IssueResult.Skipped)
                         {
                             saveItem.Result = IssueResult.NewDetected;
                         }

@@ -497,7 +497,7 @@ namespace MitaLia.Migration
                 {
                     // Items that failed loudly more than 3 times keep their earlier result; the
                     // rest are reset to new.
-                    if (action.LoudFailCount <= 3)
+                    if (action.LoudFailCount <= SharedCommon.UPDATE_INSTALL_RETRY_COUNT)
                     {
                         action.Result = IssueResult.NewDetected;
                     }
