@@ -185,7 +185,7 @@ namespace MitaLia
         /// <summary>
         /// Entry point for one update. Result is always set on the returned object; the silent PC
         /// path turns any exception into FailInstall. Silent mode is used only when a
-        /// silent command exists and isLoudMode is false; the timeout is 1800000 ms, which is 30
+        /// silent command exists and isLoudMode is false; the timeout is UPDATE_INSTALL_TIMEOUT, 30
         /// minutes.
         /// </summary>
         internal static Update InstallSoftpaq(Update update, bool isLoudMode)
@@ -207,11 +207,11 @@ namespace MitaLia
                 {
                     // isManual is true only for manual scans. The loud PC path installs only when
                     // it is true, and the silent path uses it to pick the UWP settle delay.
-                    update = InstallSoftpaqsSilently(update, 1800000, SharedCommon.ScanMode == ScanType.Manual);
+                    update = InstallSoftpaqsSilently(update, SharedCommon.UPDATE_INSTALL_TIMEOUT, SharedCommon.ScanMode == ScanType.Manual);
                 }
                 else
                 {
-                    update = InstallSoftpaqsLoudly(update, 1800000, SharedCommon.ScanMode == ScanType.Manual);
+                    update = InstallSoftpaqsLoudly(update, SharedCommon.UPDATE_INSTALL_TIMEOUT, SharedCommon.ScanMode == ScanType.Manual);
                 }
                 // Sleep is allowed again only on the normal return. If an install step throws,
                 // this line is skipped.
