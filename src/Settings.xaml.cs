@@ -67,7 +67,7 @@ namespace MitaLia
                 installlevel = SharedCommon.InstallLevel.ToCharArray();
             }
             
-            chkSelected.IsChecked = (installlevel[0] == '0' ? false : true);
+            chkSelected.IsChecked = (installlevel[INDEX_SELECTED] == '0' ? false : true);
             tbSelected.Text = chkSelected.IsChecked == true ? Translations.Instance.GetTranslationFromKey("GLB_On") : Translations.Instance.GetTranslationFromKey("GLB_Off");
             AutomationProperties.SetName(chkSelected, tbSelected.Text);
             if (chkSelected.IsChecked == true)
@@ -82,12 +82,12 @@ namespace MitaLia
                 cbDay.IsEnabled = false;
                 cbTime.IsEnabled = false;
             }
-            chkBIOS.IsChecked = (installlevel[1] == '0' ? false : true);
-            chkVideo.IsChecked = (installlevel[2] == '0' ? false : true);
-            chkAudio.IsChecked = (installlevel[3] == '0' ? false : true);
-            chkPrinter.IsChecked = (installlevel[4] == '0' ? false : true);
-            chkNetwork.IsChecked = (installlevel[5] == '0' ? false : true);
-            chkPlaceholder.IsChecked = (installlevel[6] == '0' ? false : true);
+            chkBIOS.IsChecked = (installlevel[INDEX_BIOS] == '0' ? false : true);
+            chkVideo.IsChecked = (installlevel[INDEX_Video] == '0' ? false : true);
+            chkAudio.IsChecked = (installlevel[INDEX_Audio] == '0' ? false : true);
+            chkPrinter.IsChecked = (installlevel[INDEX_Printer] == '0' ? false : true);
+            chkNetwork.IsChecked = (installlevel[INDEX_Network] == '0' ? false : true);
+            chkPlaceholder.IsChecked = (installlevel[INDEX_Placeholder] == '0' ? false : true);
             // The day names come from one comma-separated translation. The key is the position, so
             // SelectedIndex 0 is the first name. An empty translation still yields one entry.
             var days = t.GetTranslationFromKey("SET_ANAL_Days").Split(new char[] { ',' }).ToList();
@@ -214,12 +214,12 @@ namespace MitaLia
                 {
                     installlevel = SharedCommon.DEFAULT_INSTALL_OPTIONS.ToCharArray();
                 }
-                chkBIOS.IsChecked = (installlevel[1] == '0' ? false : true);
-                chkVideo.IsChecked = (installlevel[2] == '0' ? false : true);
-                chkAudio.IsChecked = (installlevel[3] == '0' ? false : true);
-                chkPrinter.IsChecked = (installlevel[4] == '0' ? false : true);
-                chkNetwork.IsChecked = (installlevel[5] == '0' ? false : true);
-                chkPlaceholder.IsChecked = (installlevel[6] == '0' ? false : true);
+                chkBIOS.IsChecked = (installlevel[INDEX_BIOS] == '0' ? false : true);
+                chkVideo.IsChecked = (installlevel[INDEX_Video] == '0' ? false : true);
+                chkAudio.IsChecked = (installlevel[INDEX_Audio] == '0' ? false : true);
+                chkPrinter.IsChecked = (installlevel[INDEX_Printer] == '0' ? false : true);
+                chkNetwork.IsChecked = (installlevel[INDEX_Network] == '0' ? false : true);
+                chkPlaceholder.IsChecked = (installlevel[INDEX_Placeholder] == '0' ? false : true);
                 SaveInstallationSetting(true, INDEX_SELECTED);
                 cbDay.IsEnabled = true;
                 cbTime.IsEnabled = true;
@@ -297,13 +297,13 @@ namespace MitaLia
 
             // Assigning IsChecked raises no Click, so no per-box handler runs. The string is
             // written directly below instead.
-            chkSelected.IsChecked = (install_level[0] == '0' ? false : true);
-            chkBIOS.IsChecked = (install_level[1] == '0' ? false : true);
-            chkVideo.IsChecked = (install_level[2] == '0' ? false : true);
-            chkAudio.IsChecked = (install_level[3] == '0' ? false : true);
-            chkPrinter.IsChecked = (install_level[4] == '0' ? false : true);
-            chkNetwork.IsChecked = (install_level[5] == '0' ? false : true);
-            chkPlaceholder.IsChecked = (install_level[6] == '0' ? false : true);
+            chkSelected.IsChecked = (install_level[INDEX_SELECTED] == '0' ? false : true);
+            chkBIOS.IsChecked = (install_level[INDEX_BIOS] == '0' ? false : true);
+            chkVideo.IsChecked = (install_level[INDEX_Video] == '0' ? false : true);
+            chkAudio.IsChecked = (install_level[INDEX_Audio] == '0' ? false : true);
+            chkPrinter.IsChecked = (install_level[INDEX_Printer] == '0' ? false : true);
+            chkNetwork.IsChecked = (install_level[INDEX_Network] == '0' ? false : true);
+            chkPlaceholder.IsChecked = (install_level[INDEX_Placeholder] == '0' ? false : true);
             SharedCommon.InstallLevel = SharedCommon.DEFAULT_INSTALL_OPTIONS;
             if (Application.Current.MainWindow is MainWindow)
             {
