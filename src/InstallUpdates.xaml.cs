@@ -340,21 +340,21 @@ namespace MitaLia
             return result;
         }
 
-        private bool StartDownload(Update downloadItem)
+        private bool StartDownload(Update update)
         {
             if (LogUtil.IsDebug)
             {
                 LogUtil.LogDebugMessage("Start DownloadACUpdates");
             }
             var retCode = false;
-            if (Update.IsValidUpdate(downloadItem))
+            if (Update.IsValidUpdate(update))
             {
-                string downloadURL = WebUtil.GetDownloadURL(downloadItem, SharedCommon.ScanMode == ScanType.Manual);
+                string downloadURL = WebUtil.GetDownloadURL(update, SharedCommon.ScanMode == ScanType.Manual);
                 if (LogUtil.IsDebug)
                 {
                     LogUtil.LogDebugMessage("Start download:download url=" + downloadURL);
                 }
-                downloadItem.UrlResult = downloadURL;
+                update.UrlResult = downloadURL;
 
                 var isValidUrl = WebUtil.IsValidURL(downloadURL);
                 if (!Directory.Exists(SharedCommon.SOFTPAQ_FOLDER_PATH))
@@ -368,10 +368,10 @@ namespace MitaLia
                     var filePaths = Directory.GetFiles(directory);
                     foreach (var filePath in filePaths)
                     {
-                        if (string.Compare(Path.GetFileName(filePath), downloadItem.ExecutableName) == 0)
+                        if (string.Compare(Path.GetFileName(filePath), update.ExecutableName) == 0)
                         {
                             alreadyDownloaded = true;
-                            downloadItem.TempDirectory = directory + "\\";
+                            update.TempDirectory = directory + "\\";
                             break;
                         }
                     }
@@ -389,7 +389,7 @@ namespace MitaLia
                     if (!Directory.Exists(dirFullpath))
                         Directory.CreateDirectory(dirFullpath);
 
-                    downloadItem.TempDirectory = dirFullpath + "\\";
+                    update.TempDirectory = dirFullpath + "\\";
                 }
 
                 var isFilePresent = WebDownloader.GetFileSizeFromServer(downloadURL) > 0;
@@ -405,16 +405,16 @@ namespace MitaLia
                     }
 
                     var expectedFileSize = 0L;
-                    long.TryParse(downloadItem.SPSize, out expectedFileSize);
+                    long.TryParse(update.SPSize, out expectedFileSize);
                     var isCheckSignature = false;
 
-                    isCheckSignature = downloadItem.ExternalySigned;
-                    string localFilePath = Path.Combine(downloadItem.TempDirectory, downloadItem.ExecutableName);
+                    isCheckSignature = update.ExternalySigned;
+                    string localFilePath = Path.Combine(update.TempDirectory, update.ExecutableName);
                     if (LogUtil.IsDebug)
                     {
                         LogUtil.LogDebugMessage("DownloadFileSync");
                     }
-                    _downloader = new WebDownloader(downloadItem.UrlResult, localFilePath, expectedFileSize,
+                    _downloader = new WebDownloader(update.UrlResult, localFilePath, expectedFileSize,
                                                     (SharedCommon.ScanMode == ScanType.Manual), isCheckSignature);
                     _downloader.OnDownloadProgress += Downloader_OnDownloadProgress;
                     _downloader.DownloadFileSync();
@@ -424,9 +424,9 @@ namespace MitaLia
                         LogUtil.LogDebugMessage("Download finished");
                     }
 
-                    if (downloadItem.ActionType == ActionTypeEnum.PrinterDriver)
+                    if (update.ActionType == ActionTypeEnum.PrinterDriver)
                     {
-                        ValidateMD5(downloadItem);
+                        ValidateMD5(update);
                     }
 
 
@@ -439,31 +439,31 @@ namespace MitaLia
                     {
                         if (_downloader.DownloadStatus < WebDownloader.DownloadStatusType.Completed)
                         {
-                            downloadItem.Result = IssueResult.FailDownload;
+                            update.Result = IssueResult.FailDownload;
 
                             if (_downloader.DownloadStatus == WebDownloader.DownloadStatusType.Cancelled)
                             {
-                                downloadItem.Result = IssueResult.Cancel;
+                                update.Result = IssueResult.Cancel;
                             }
                             if (_downloader.DownloadStatus == WebDownloader.DownloadStatusType.FailSignature)
                             {
-                                downloadItem.Result = IssueResult.FailSignatureCode;
+                                update.Result = IssueResult.FailSignatureCode;
                             }
 
 
                             if (LogUtil.IsDebug)
                             {
-                                LogUtil.LogDebugMessage("Result= " + downloadItem.Result);
+                                LogUtil.LogDebugMessage("Result= " + update.Result);
                             }
                         }
                         else if (!CheckDownloadedFileVersion(localFilePath))
                         {
 
                             retCode = false;
-                            downloadItem.Result = IssueResult.InvalidPackageWrapper;
+                            update.Result = IssueResult.InvalidPackageWrapper;
                             if (LogUtil.IsDebug)
                             {
-                                LogUtil.LogDebugMessage("Result= " + downloadItem.Result);
+                                LogUtil.LogDebugMessage("Result= " + update.Result);
                             }
                         }
                         else
@@ -473,20 +473,20 @@ namespace MitaLia
                     }
                     else
                     {
-                        downloadItem.Result = IssueResult.Cancel;
+                        update.Result = IssueResult.Cancel;
                     }
                     _downloader.Dispose();
                 }
                 else
                 {
-                    downloadItem.Result = IssueResult.FailInstall;
+                    update.Result = IssueResult.FailInstall;
                     if (!isFilePresent)
                     {
-                        downloadItem.Result = IssueResult.FailDownload;
+                        update.Result = IssueResult.FailDownload;
                     }
                     if (_isCancelled)
                     {
-                        downloadItem.Result = IssueResult.Cancel;
+                        update.Result = IssueResult.Cancel;
                     }
                     retCode = false;
                 }
